@@ -1,0 +1,10 @@
+namespace Inverter.UI.Localization;
+
+/// <summary>
+/// Interface languages that can be selected.
+/// </summary>
+public enum UiLanguage
+{
+    Chinese,
+    English
+}

@@ -1,0 +1,10 @@
+namespace Inverter.UI.ViewModel;
+
+/// <summary>
+/// Dock area in which a document opens.
+/// </summary>
+public enum DockDocumentRegion
+{
+    Center,
+    Right
+}

@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Inverter.Core.Services.Runtime.Modbus;
+using Inverter.Core.Utils;
+using Inverter.Project.Models;
+using Inverter.UI.Localization;
+using MessageBox = System.Windows.MessageBox;
+using Clipboard = System.Windows.Clipboard;
+
+namespace Inverter.UI.ViewModel.ParamConfig;
+
+/// <summary>
+/// Pairs of sources that can be compared.
+/// </summary>
+public enum ParameterCompareMode
+{
+    DeviceVsDevice,
+    DeviceVsFile,
+    FileVsFile
+}

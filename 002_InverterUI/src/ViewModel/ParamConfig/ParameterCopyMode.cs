@@ -1,0 +1,20 @@
+using System.Runtime.CompilerServices;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using HandyControl.Controls;
+using HandyControl.Data;
+using Inverter.Core.Utils;
+using Inverter.UI.Localization;
+using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+
+namespace Inverter.UI.ViewModel.ParamConfig;
+
+/// <summary>
+/// Scope of a parameter copy.
+/// </summary>
+public enum ParameterCopyMode
+{
+    DeviceFunctionCode,
+    MotorParameterGroup
+}

@@ -1,0 +1,29 @@
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using HandyControl.Controls;
+using HandyControl.Data;
+using Inverter.Core.Media;
+using Inverter.Core.Services.Runtime.Modbus;
+using Inverter.Core.Utils;
+using Inverter.UI.Base;
+using Inverter.UI.Localization;
+using Inverter.UI.Services.ParamConfig;
+using Inverter.UI.ViewModel.ParamConfig;
+
+namespace Inverter.UI.ViewModel.RecipeExport;
+
+/// <summary>
+/// Classifies a recipe parameter before writing; only Writable is meant to be sent to the device.
+/// </summary>
+internal enum PreparedRecipeParameterDisposition
+{
+    Writable,
+    Unchanged,
+    ReadOnly,
+    StatusParameter,
+    CommandParameter,
+    MissingDefinition,
+    InvalidValue,
+    OutOfRange
+}
