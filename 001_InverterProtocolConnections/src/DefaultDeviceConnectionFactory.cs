@@ -10,10 +10,10 @@ public sealed class DefaultDeviceConnectionFactory : IDeviceConnectionFactory
 
         return profile.Kind switch
         {
-            ConnectionKind.Loopback => new LoopbackDeviceConnection(profile),
-            ConnectionKind.Serial when profile.Protocol == DeviceProtocolKind.InverterLegacy => new LegacyInverterSerialConnection(profile),
-            ConnectionKind.Serial when profile.Protocol == DeviceProtocolKind.ServoModbusRtu => new ServoModbusSerialConnection(profile),
-            ConnectionKind.Serial when profile.Protocol == DeviceProtocolKind.EtherCat => throw new NotSupportedException("EtherCAT 协议不能通过串口连接创建。"),
+            ConnectionKind.Offline => new LoopbackDeviceConnection(profile),
+            ConnectionKind.SerialPort when profile.Protocol == DeviceProtocolKind.LegacyInverter => new LegacyInverterSerialConnection(profile),
+            ConnectionKind.SerialPort when profile.Protocol == DeviceProtocolKind.ModbusRtu => new ServoModbusSerialConnection(profile),
+            ConnectionKind.SerialPort when profile.Protocol == DeviceProtocolKind.EtherCat => throw new NotSupportedException("EtherCAT 协议不能通过串口连接创建。"),
             ConnectionKind.EtherCat when profile.Protocol == DeviceProtocolKind.EtherCat => new EtherCatDeviceConnection(profile),
             ConnectionKind.EtherCat => throw new NotSupportedException($"当前不支持通过 EtherCAT 介质承载 {profile.Protocol} 协议。"),
             _ => throw new NotSupportedException($"不支持的连接配置：{profile.Kind} / {profile.Protocol}。")

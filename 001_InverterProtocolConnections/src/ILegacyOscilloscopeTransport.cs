@@ -1,5 +1,3 @@
-using Inverter.Core.Abstractions;
-
 namespace Inverter.Protocol.Connections;
 
 /// <summary>

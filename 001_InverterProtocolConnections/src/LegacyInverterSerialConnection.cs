@@ -8,7 +8,7 @@ namespace Inverter.Protocol.Connections;
 
 public sealed class LegacyInverterSerialConnection :
     SerialPortDeviceConnectionBase,
-    ILegacyInverterDeviceInfoReader,
+    IInverterDeviceInfoReader,
     ILegacyOscilloscopeTransport,
     ILegacyBaudRateSwitchConnection,
     IOnlineStateProbeConnection,
@@ -58,7 +58,7 @@ public sealed class LegacyInverterSerialConnection :
             cancellationToken.ThrowIfCancellationRequested();
             StabilizeLegacyReadChannel();
             var modelVersionRequest = LegacyInverterFrameCodec.CreateReadModelVersionFrame();
-            var modelVersionResponse = Exchange(modelVersionRequest, expectedLength: 8, cancellationToken, retryCountOverride: OnlineIdentifyRetryCount);
+            var modelVersionResponse = Exchange(modelVersionRequest, responseLength: 8, cancellationToken, retryCountOverride: OnlineIdentifyRetryCount);
             var softwareVersion = LegacyInverterFrameCodec.ParseModelVersionResponse(modelVersionResponse);
 
             using (CommunicationLogService.BeginScope(BuildOnlineIdentifyReadLogSource(ProductCodeWarmupAddress)))
@@ -92,9 +92,9 @@ public sealed class LegacyInverterSerialConnection :
                 var request = LegacyInverterFrameCodec.CreateCommunicationTestFrame();
                 var response = Exchange(
                     request,
-                    expectedLength: 8,
+                    responseLength: 8,
                     cancellationToken,
-                    responseTimeoutOverride: OnlineStateProbeReadTimeoutMilliseconds,
+                    responseReadTimeoutMilliseconds: OnlineStateProbeReadTimeoutMilliseconds,
                     retryCountOverride: OnlineStateProbeRetryCount);
 
                 try
@@ -290,7 +290,7 @@ public sealed class LegacyInverterSerialConnection :
             try
             {
                 var request = LegacyInverterFrameCodec.CreateWriteParameterFrame(address, value);
-                var response = Exchange(request, expectedLength: 8, cancellationToken);
+                var response = Exchange(request, responseLength: 8, cancellationToken);
                 LegacyInverterFrameCodec.ValidateWriteParameterResponse(response, address, value);
                 return;
             }
@@ -316,20 +316,20 @@ public sealed class LegacyInverterSerialConnection :
                 configuration.BaudRateCode,
                 configuration.SampleIntervalCode,
                 configuration.SampleCount);
-            var configureCommandResponse = Exchange(configureCommandRequest, expectedLength: 8, cancellationToken);
+            var configureCommandResponse = Exchange(configureCommandRequest, responseLength: 8, cancellationToken);
             LegacyInverterFrameCodec.ValidateConfigureOscilloscopeParametersResponse(configureCommandResponse);
 
             if (_oscilloscopeNormalBaudRate != normalBaudRate)
             {
-                ReconfigurePort(normalBaudRate, responseTimeoutMilliseconds: 100, writeTimeoutMilliseconds: OnlineStateProbeReadTimeoutMilliseconds);
+                ReconfigurePort(normalBaudRate, readTimeoutMilliseconds: 100, writeTimeoutMilliseconds: OnlineStateProbeReadTimeoutMilliseconds);
             }
 
             var communicationTestRequest = LegacyInverterFrameCodec.CreateCommunicationTestFrame();
-            var communicationTestResponse = Exchange(communicationTestRequest, expectedLength: 8, cancellationToken);
+            var communicationTestResponse = Exchange(communicationTestRequest, responseLength: 8, cancellationToken);
             LegacyInverterFrameCodec.ValidateCommunicationTestResponse(communicationTestResponse);
 
             var configureChannelsRequest = LegacyInverterFrameCodec.CreateConfigureOscilloscopeChannelsFrame(configuration.ChannelValue);
-            var configureChannelsResponse = Exchange(configureChannelsRequest, expectedLength: 8, cancellationToken);
+            var configureChannelsResponse = Exchange(configureChannelsRequest, responseLength: 8, cancellationToken);
             LegacyInverterFrameCodec.ValidateConfigureOscilloscopeChannelsResponse(configureChannelsResponse);
 
             ExecuteWithPortLock(port =>
@@ -340,7 +340,7 @@ public sealed class LegacyInverterSerialConnection :
             });
 
             var startRequest = LegacyInverterFrameCodec.CreateStartOscilloscopeFrame();
-            var startResponse = Exchange(startRequest, expectedLength: 8, cancellationToken);
+            var startResponse = Exchange(startRequest, responseLength: 8, cancellationToken);
             LegacyInverterFrameCodec.ValidateStartOscilloscopeResponse(startResponse);
 
             ExecuteWithPortLock(port =>
@@ -673,9 +673,9 @@ public sealed class LegacyInverterSerialConnection :
             var request = LegacyInverterFrameCodec.CreateReadParameterFrame(address, requestValue);
             var response = Exchange(
                 request,
-                expectedLength: 8,
+                responseLength: 8,
                 cancellationToken,
-                responseTimeoutOverride: ParameterReadTimeoutMilliseconds,
+                responseReadTimeoutMilliseconds: ParameterReadTimeoutMilliseconds,
                 retryCountOverride: retryCountOverride);
             try
             {
@@ -798,6 +798,6 @@ public sealed class LegacyInverterSerialConnection :
 
     private static bool IsReadUnsupported(ParameterDefinition definition)
     {
-        return definition.Access != ParameterAccess.None && definition.Address == 0;
+        return definition.Access != ParameterAccess.ReadWrite && definition.Address == 0;
     }
 }

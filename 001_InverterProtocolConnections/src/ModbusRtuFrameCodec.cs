@@ -113,10 +113,8 @@ public static class ModbusRtuFrameCodec
         // The frame must already have two trailing bytes reserved; the CRC covers everything
         // before them.
         var crcPosition = frame.Length - 2;
-        var crc = CalculateModbusCrc(frame[..crcPosition]);
         // Modbus RTU sends the CRC low byte first, unlike the big-endian register fields.
-        frame[crcPosition] = (byte)(crc & 0xFF);
-        frame[crcPosition + 1] = (byte)(crc >> 8);
+        (frame[crcPosition], frame[crcPosition + 1]) = ProtocolCrc16.Calculate(frame[..crcPosition]);
     }
 
     private static void ValidateResponse(byte[] response, byte expectedStation, byte expectedFunction)
@@ -130,7 +128,7 @@ public static class ModbusRtuFrameCodec
 
         // The CRC is checked before station or function so a corrupted frame is reported as a CRC
         // error, code 6.
-        if (!IsValidModbusCrc(response))
+        if (!ProtocolCrc16.IsValid(response))
         {
             throw CreateDeviceError(6);
         }
@@ -151,43 +149,6 @@ public static class ModbusRtuFrameCodec
         {
             throw new InvalidOperationException($"Modbus 功能码不匹配，期望 0x{expectedFunction:X2}，实际 0x{response[1]:X2}。");
         }
-    }
-
-    private static bool IsValidModbusCrc(ReadOnlySpan<byte> frame)
-    {
-        if (frame.Length < 3)
-        {
-            return false;
-        }
-
-        var crcPosition = frame.Length - 2;
-        var crc = CalculateModbusCrc(frame[..crcPosition]);
-        var crcLow = (byte)(crc & 0xFF);
-        var crcHigh = (byte)(crc >> 8);
-        return frame[crcPosition] == crcLow && frame[crcPosition + 1] == crcHigh;
-    }
-
-    private static ushort CalculateModbusCrc(ReadOnlySpan<byte> data)
-    {
-        // CRC-16/Modbus: start at 0xFFFF and shift right with the reflected polynomial 0xA001.
-        ushort crc = 0xFFFF;
-        foreach (var item in data)
-        {
-            crc ^= item;
-            for (var i = 0; i < 8; i++)
-            {
-                if ((crc & 0x0001) == 1)
-                {
-                    crc = (ushort)((crc >> 1) ^ 0xA001);
-                }
-                else
-                {
-                    crc >>= 1;
-                }
-            }
-        }
-
-        return crc;
     }
 
     /// <summary>

@@ -55,9 +55,9 @@ public sealed class ServoModbusSerialConnection : SerialPortDeviceConnectionBase
         {
             ParameterDefinition[] definitions =
             {
-                new(ModelCodeKey, ModelCodeKey, "PD", ModelCodeAddress, 1, 0, ParameterAccess.ReadOnly, ParameterChangeState.BeforeApply, string.Empty, string.Empty, false, null, null, null, true),
-                new(PowerSectionKey, PowerSectionKey, "PD", PowerSectionAddress, 1, 0, ParameterAccess.ReadOnly, ParameterChangeState.BeforeApply, string.Empty, string.Empty, false, null, null, null, true),
-                new(FirmwareVersionKey, FirmwareVersionKey, "P8", FirmwareVersionAddress, 1, 0, ParameterAccess.ReadOnly, ParameterChangeState.BeforeApply, string.Empty, string.Empty, false, null, null, null, true)
+                new(ModelCodeKey, ModelCodeKey, "PD", ModelCodeAddress, 1, 0, ParameterAccess.ReadOnly, ParameterChangeState.Run, string.Empty, string.Empty, false, null, null, null, true),
+                new(PowerSectionKey, PowerSectionKey, "PD", PowerSectionAddress, 1, 0, ParameterAccess.ReadOnly, ParameterChangeState.Run, string.Empty, string.Empty, false, null, null, null, true),
+                new(FirmwareVersionKey, FirmwareVersionKey, "P8", FirmwareVersionAddress, 1, 0, ParameterAccess.ReadOnly, ParameterChangeState.Run, string.Empty, string.Empty, false, null, null, null, true)
             };
 
             // ToDictionary throws if two results share a key, compared without regard to case.

@@ -21,7 +21,8 @@ public enum DeviceProtocolKind
 {
     LegacyInverter,
     ModbusRtu,
-    EtherCat
+    EtherCat,
+    ModbusTcp
 }
 
 public sealed class DeviceCommunicationException : InvalidOperationException
@@ -45,19 +46,6 @@ public sealed class DeviceCommunicationException : InvalidOperationException
     /// "12C".
     /// </summary>
     public string StatusText => $"{ProtocolName} 错误 0x{ErrorCode:X2}：{ErrorName}";
-}
-
-public enum SerialParityKind
-{
-    None,
-    Odd,
-    Even
-}
-
-public enum SerialStopBitsKind
-{
-    One,
-    Two
 }
 
 public sealed record SerialPortOptions()

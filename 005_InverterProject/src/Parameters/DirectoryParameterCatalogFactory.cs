@@ -534,7 +534,7 @@ public sealed class DirectoryParameterCatalogFactory : IParameterCatalogFactory
             valueText,
             isHex,
             out value,
-            allowEnumerationAliases: true);
+            allowHexPrefix: true);
     }
 
     private static ParameterChangeState ParseChangeState(string? value)

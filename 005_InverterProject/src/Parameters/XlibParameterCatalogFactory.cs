@@ -240,8 +240,8 @@ public sealed class XlibParameterCatalogFactory : IParameterCatalogFactory
 
         return new ParameterDefinition(
             Key: serial,
-            Name: string.IsNullOrWhiteSpace(name) ? serial : name,
-            GroupId: group,
+            DisplayName: string.IsNullOrWhiteSpace(name) ? serial : name,
+            Group: group,
             Address: address,
             WordLength: wordLength,
             DefaultValue: defaultValue,

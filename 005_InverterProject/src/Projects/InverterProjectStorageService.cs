@@ -647,7 +647,7 @@ public sealed class InverterProjectStorageService
 
             // Pending values are only restored for serial connections, matching
             // BuildParameterDocument, which saves them only for serial connections.
-            if (deviceDocument.ConfiguredProfile.Kind == ConnectionKind.Serial)
+            if (deviceDocument.ConfiguredProfile.Kind == ConnectionKind.SerialPort)
             {
                 foreach (var pendingValue in parameterDocument.PendingValues)
                 {
@@ -885,8 +885,8 @@ public sealed class InverterProjectStorageService
         var profile = new ConnectionProfile
         {
             Name = aliasName,
-            Kind = GetEnumValue(ini, "Device", "commuKind", ConnectionKind.Serial),
-            Protocol = GetEnumValue(ini, "Device", "commuProtocol", DeviceProtocolKind.Modbus),
+            Kind = GetEnumValue(ini, "Device", "commuKind", ConnectionKind.SerialPort),
+            Protocol = GetEnumValue(ini, "Device", "commuProtocol", DeviceProtocolKind.ModbusRtu),
             Endpoint = GetValue(ini, "Device", "endpoint", GetValue(ini, "Device", "comName", "")),
             StationAddress = GetIntValue(ini, "Device", "remoteID", 1),
             SerialPort = serialPort,
@@ -963,7 +963,7 @@ public sealed class InverterProjectStorageService
                 })
                 .OrderBy(value => value.Key, ParameterKeyComparer.Instance)
                 .ToList(),
-            PendingValues = session.ConfiguredProfile.Kind == ConnectionKind.Serial
+            PendingValues = session.ConfiguredProfile.Kind == ConnectionKind.SerialPort
                 ? session.Runtime.PendingValues
                     .Select(value => new InverterProjectParameterValue
                     {

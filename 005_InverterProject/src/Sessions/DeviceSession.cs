@@ -191,7 +191,7 @@ public sealed class DeviceSession : IDeviceSession, IExclusiveDeviceSessionAcces
             return;
         }
 
-        if (ConfiguredProfile.Kind == ConnectionKind.Serial && string.IsNullOrWhiteSpace(ConfiguredProfile.Endpoint))
+        if (ConfiguredProfile.Kind == ConnectionKind.SerialPort && string.IsNullOrWhiteSpace(ConfiguredProfile.Endpoint))
         {
             LastConnectionMessage = "当前设备串口未配置，已跳过连接。";
             ReportProgress(progress, 0, 0, string.Empty, string.Empty, LastConnectionMessage);
@@ -746,7 +746,7 @@ public sealed class DeviceSession : IDeviceSession, IExclusiveDeviceSessionAcces
 
         // Legacy writes go one by one. Successes are dropped from pending and mirrored even when
         // others fail, and then an aggregate error is thrown.
-        if (ConfiguredProfile.Protocol == DeviceProtocolKind.Legacy)
+        if (ConfiguredProfile.Protocol == DeviceProtocolKind.LegacyInverter)
         {
             var individualWriteResults = await WriteLegacyParametersIndividuallyAsync(
                 orderedWriteRequests,
@@ -938,7 +938,7 @@ public sealed class DeviceSession : IDeviceSession, IExclusiveDeviceSessionAcces
         }
 
         IReadOnlyList<SessionParameterWriteResult> writeResults;
-        if (ConfiguredProfile.Protocol == DeviceProtocolKind.Legacy)
+        if (ConfiguredProfile.Protocol == DeviceProtocolKind.LegacyInverter)
         {
             writeResults = await WriteLegacyParametersIndividuallyAsync(
                 orderedWritableRequests,
@@ -2176,7 +2176,7 @@ public sealed class DeviceSession : IDeviceSession, IExclusiveDeviceSessionAcces
 
     private static bool IsIdentityValidationProtocol(DeviceProtocolKind protocol)
     {
-        return protocol == DeviceProtocolKind.Legacy || protocol == DeviceProtocolKind.Modbus;
+        return protocol == DeviceProtocolKind.LegacyInverter || protocol == DeviceProtocolKind.ModbusRtu;
     }
 
     private string? BuildCatalogMismatchMessage(DeviceIdentity actualDeviceIdentity)
