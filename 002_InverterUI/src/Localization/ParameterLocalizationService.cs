@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using Inverter.Core.Localization;
 using Inverter.Core.Parameters;
 
 namespace Inverter.UI.Localization

@@ -27,7 +27,6 @@ using Inverter.UI.ViewModel.SelfLearning;
 using System.Windows;
 using System.Windows.Threading;
 using Inverter.UI.View.Dialogs;
-using Inverter.UI.Services.Connections;
 using Inverter.UI.View;
 using Inverter.UI.ViewModel.Dialogs;
 using System.Collections.Generic;

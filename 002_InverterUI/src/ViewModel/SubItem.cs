@@ -5,7 +5,7 @@ namespace Inverter.UI.ViewModel
     /// <summary>
     /// 左侧导航项视图模型。
     /// </summary>
-    public class SubItem : BaseViewModel
+    public partial class SubItem : BaseViewModel
     {
         /// <summary>
         /// 菜单标题。

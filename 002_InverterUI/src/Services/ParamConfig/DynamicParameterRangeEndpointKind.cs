@@ -1,4 +1,3 @@
-using Inverter.Core.Services.ParamConfig;
 using Inverter.UI.ViewModel.ParamConfig;
 
 namespace Inverter.UI.Services.ParamConfig;

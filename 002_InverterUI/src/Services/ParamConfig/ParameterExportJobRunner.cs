@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Inverter.Core.Parameters;
-using Inverter.Core.Protocols;
 using Inverter.Core.Sessions;
 using Inverter.UI.Localization;
 using Inverter.UI.ViewModel.ParamConfig;

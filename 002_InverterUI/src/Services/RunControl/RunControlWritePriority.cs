@@ -1,8 +1,5 @@
 using System.Windows;
 using System.Windows.Threading;
-using Inverter.Core.Services.Runtime.Auth;
-using Inverter.Core.Services.Runtime.Modbus;
-using Inverter.Project.Models;
 using Inverter.UI.Localization;
 using Inverter.UI.ViewModel;
 

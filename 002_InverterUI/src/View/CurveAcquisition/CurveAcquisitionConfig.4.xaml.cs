@@ -1,12 +1,5 @@
-using Inverter.Motor.Model.D_I;
 using Inverter.UI.Base;
-using Inverter.UI.Communication;
-using Inverter.UI.Communication.Concurrency;
-using Inverter.UI.Communication.Serial;
-using Inverter.UI.Communication.Serial.Oscilloscope;
 using Inverter.UI.Services.Oscilloscope;
-using Inverter.UI.Utilities;
-using Inverter.UI.View.BaseUserControl;
 using Inverter.UI.View.Dialogs;
 using Inverter.UI.View.OscillogramConfig;
 using Inverter.UI.ViewModel.OscillogramConfig;

@@ -140,7 +140,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
     /// Per-channel shape for saved curve files. The defaults (coefficient 1, selected, left axis,
     /// zero offset) apply to any field that is absent.
     /// </summary>
-    private sealed class OscilloscopeCurveFileChannel
+    private sealed partial class OscilloscopeCurveFileChannel
     {
         public string DeviceName { get; set; } = string.Empty;
         public string ChannelKey { get; set; } = string.Empty;

@@ -10,16 +10,10 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Inverter.Base.Dictionaries;
-using Inverter.Base.SignalEncoding;
-using Inverter.Core.Dialogs;
-using Inverter.Core.Maths;
 using Inverter.UI.Base;
-using Inverter.UI.Helpers;
 using Inverter.UI.Localization;
 using Inverter.UI.View.Dialogs;
 using Inverter.UI.View.OscillogramConfig;
-using Inverter.UI.View.ProtocolDebug;
 using Inverter.UI.ViewModel.OscillogramConfig;
 
 namespace Inverter.UI.View.CurveAcquisition;

@@ -13,15 +13,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Security.Cryptography;
-using Inverter.Core.Device.DataPoint;
-using Inverter.ProductionTools.Services;
 using Inverter.Project.Projects;
-using Inverter.Protocol.Application.Command;
 using Inverter.UI.Base;
-using Inverter.UI.Devices.View.Devices;
-using Inverter.UI.Devices.ViewModel.Devices;
 using Inverter.UI.View.Dialogs;
-using Inverter.UI.View.MainWindows;
 using Inverter.UI.ViewModel.OscillogramConfig;
 using CommunityToolkit.Mvvm.Input;
 

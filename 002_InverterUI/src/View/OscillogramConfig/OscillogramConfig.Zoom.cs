@@ -5,10 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Inverter.Core;
-using Inverter.Project.Models;
 using Inverter.UI.Base;
-using Inverter.UI.Controls;
-using Inverter.UI.Core;
 using Inverter.UI.ViewModel;
 using Inverter.UI.ViewModel.OscillogramConfig;
 

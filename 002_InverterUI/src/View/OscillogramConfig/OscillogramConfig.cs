@@ -1,15 +1,7 @@
-using Inverter.Core.Dictionary;
-using Inverter.Core.Imports.Dsp;
-using Inverter.Core.Messaging;
-using Inverter.Project.Management;
 using Inverter.Project.Projects;
-using Inverter.Protocol.CanOpen.Application.ParameterApp;
-using Inverter.Protocol.CanOpen.Models.Device;
 using Inverter.UI.Base;
-using Inverter.Protocol.Codecs;
 using Inverter.UI.Services.Oscilloscope;
 using Inverter.UI.View.Dialogs;
-using Inverter.UI.ViewModel.Drive;
 using Inverter.UI.ViewModel.OscillogramConfig;
 using Microsoft.Win32;
 using System;

@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using Inverter.Core.Sessions;
 using Inverter.UI.Base;
 using Inverter.UI.Localization;
-using Inverter.UI.Services.Layout;
 using Inverter.UI.Services.Oscilloscope;
 using Inverter.UI.ViewModel.OscillogramConfig;
 

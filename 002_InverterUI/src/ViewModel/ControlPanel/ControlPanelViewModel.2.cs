@@ -1,16 +1,10 @@
 using CommunityToolkit.Mvvm.Input;
 using Inverter.Core.Connections;
-using Inverter.Core.Contracts.Legacy;
 using Inverter.Core.Devices;
 using Inverter.Core.Diagnostics;
-using Inverter.Core.Platform;
-using Inverter.Core.Protocols;
 using Inverter.Core.Sessions;
-using Inverter.Core.Topology;
-using Inverter.UI.Services.Connections;
 using Inverter.UI.Services.Monitoring;
 using Inverter.UI.View.Dialogs;
-using Inverter.UI.ViewModel.Infrastructure;
 using Inverter.UI.ViewModel.ParamConfig;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -5,11 +5,8 @@ using CommunityToolkit.Mvvm.Input;
 using Inverter.Core.Connections;
 using Inverter.Core.Devices;
 using Inverter.Core.Sessions;
-using Inverter.UI.Services.Application;
 using Inverter.UI.Services.Dialogs;
 using Inverter.UI.ViewModel.Dialogs;
-using Inverter.UI.ViewModel.Procedure;
-using static Inverter.UI.Services.Localization.UiLocalizationService;
 
 namespace Inverter.UI.ViewModel.ControlPanel;
 

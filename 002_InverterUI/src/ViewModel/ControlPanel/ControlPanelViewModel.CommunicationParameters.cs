@@ -5,7 +5,6 @@ using Inverter.Core.Sessions;
 using Inverter.UI.Localization;
 using Inverter.UI.Services.RunControl;
 using Inverter.UI.View.Dialogs;
-using Inverter.UI.ViewModel.BasicParameter;
 
 namespace Inverter.UI.ViewModel.ControlPanel;
 

@@ -9,7 +9,6 @@ using Inverter.Core.Devices;
 using Inverter.Project.Host;
 using Inverter.UI.Localization;
 using Inverter.UI.Navigation;
-using Inverter.UI.Infrastructure;
 using Inverter.UI.Services.Monitoring;
 using Inverter.UI.Services.RunControl;
 using CommunityToolkit.Mvvm.ComponentModel;

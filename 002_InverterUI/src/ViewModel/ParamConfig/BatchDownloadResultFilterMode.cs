@@ -1,11 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using HandyControl.Controls;
-using HandyControl.Data;
-using Inverter.Core.Services.Runtime.Modbus;
-using Inverter.Core.Utils;
-using Inverter.Project.Models;
 using Inverter.UI.Base;
 using Inverter.UI.Localization;
 using Inverter.UI.Services.ParamConfig;

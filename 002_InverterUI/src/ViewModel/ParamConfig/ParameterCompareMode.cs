@@ -1,9 +1,6 @@
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Inverter.Core.Services.Runtime.Modbus;
-using Inverter.Core.Utils;
-using Inverter.Project.Models;
 using Inverter.UI.Localization;
 using MessageBox = System.Windows.MessageBox;
 using Clipboard = System.Windows.Clipboard;

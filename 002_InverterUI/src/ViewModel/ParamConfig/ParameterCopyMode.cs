@@ -2,9 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using HandyControl.Controls;
-using HandyControl.Data;
-using Inverter.Core.Utils;
 using Inverter.UI.Localization;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 

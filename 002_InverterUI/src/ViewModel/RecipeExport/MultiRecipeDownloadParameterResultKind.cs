@@ -1,9 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Inverter.Core.Constants;
-using Inverter.Core.Services.Runtime.Modbus;
-using Inverter.Core.Utils;
 using Inverter.UI.Base;
 using Inverter.UI.Services.ParamConfig;
 

@@ -1,10 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Inverter.Core.Constants;
-using Inverter.Core.Media;
-using Inverter.Core.Media.Models;
-using Inverter.Core.Services.Project;
 using Inverter.UI.Base;
 using Inverter.UI.Localization;
 using Inverter.UI.ViewModel.ParamConfig;
