@@ -118,25 +118,79 @@ public static class CommunicationLogService
         RaiseLogChanged(string.Empty, isCleared: true);
     }
 
+    /// <summary>
+    /// Formats "time | level | endpoint | protocol | scope | message"; suppressed flows write
+    /// nothing, and a deferred flow keeps the line in its buffer until Flush.
+    /// </summary>
     private static void WriteLine(string level, string endpoint, string protocol, string message)
     {
+        if (SuppressionDepth.Value > 0)
+        {
+            return;
+        }
+
+        var source = string.IsNullOrWhiteSpace(CurrentSource.Value) ? "-" : CurrentSource.Value;
+        AppendOrDefer($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} | {level} | {endpoint} | {protocol} | {source} | {message}");
     }
 
     private static void WriteBlankLine()
     {
+        if (SuppressionDepth.Value == 0)
+        {
+            AppendOrDefer(string.Empty);
+        }
+    }
+
+    private static void AppendOrDefer(string line)
+    {
+        if (CurrentDeferredLogBuffer.Value is { } buffer)
+        {
+            buffer.Add(line);
+            return;
+        }
+
+        AppendLines([line]);
     }
 
     private static void AppendLines(IReadOnlyList<string> lines)
     {
+        if (lines.Count == 0)
+        {
+            return;
+        }
+
+        lock (SyncRoot)
+        {
+            EnsureLogFileCreatedWithEncoding();
+            File.AppendAllLines(LogFilePath, lines, LogEncoding);
+        }
+
+        foreach (var line in lines)
+        {
+            RaiseLogChanged(line);
+        }
     }
 
+    /// <summary>
+    /// Called under SyncRoot. A new daily file starts with the byte order mark, and its creation
+    /// is when files past the retention period are pruned.
+    /// </summary>
     private static void EnsureLogFileCreatedWithEncoding()
     {
+        var path = LogFilePath;
+        if (File.Exists(path))
+        {
+            return;
+        }
+
+        var directory = LogDirectory;
+        Directory.CreateDirectory(directory);
+        CleanupExpiredLogs(directory);
+        File.WriteAllBytes(path, LogEncoding.GetPreamble());
     }
 
     private static void RaiseLogChanged(string line, bool isCleared = false)
-    {
-    }
+        => LogChanged?.Invoke(null, new CommunicationLogChangedEventArgs(line, isCleared));
 
     private static string GetLogDirectory()
         => Path.Combine(AppContext.BaseDirectory, "Log");
