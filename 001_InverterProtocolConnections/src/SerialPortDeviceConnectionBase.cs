@@ -1,5 +1,6 @@
 using System.IO.Ports;
 using Inverter.Core.Connections;
+using Inverter.Core.Diagnostics;
 
 namespace Inverter.Protocol.Connections;
 
@@ -179,10 +180,13 @@ public abstract class SerialPortDeviceConnectionBase : IDeviceConnection
                             serialPort.ReadTimeout = responseReadTimeoutMilliseconds.Value;
                         }
 
+                        CommunicationLogService.WriteFrame("请求帧：", Profile.Endpoint, Profile.Protocol.ToString(), request);
                         serialPort.Write(request, 0, request.Length);
                         // Returns from inside the lock, so the caller gets exactly responseLength
                         // bytes or an exception.
-                        return ReadExact(serialPort, responseLength, cancellationToken);
+                        var response = ReadExact(serialPort, responseLength, cancellationToken);
+                        CommunicationLogService.WriteFrame("应答帧：", Profile.Endpoint, Profile.Protocol.ToString(), response);
+                        return response;
                     }
                     finally
                     {
@@ -528,7 +532,7 @@ public abstract class SerialPortDeviceConnectionBase : IDeviceConnection
     {
         if (exception is PartialSerialResponseException partialSerialResponseException)
         {
-            _ = partialSerialResponseException;
+            CommunicationLogService.WriteFrame("失败应答帧：", Profile.Endpoint, Profile.Protocol.ToString(), partialSerialResponseException.PartialResponse);
         }
     }
 

@@ -95,6 +95,7 @@ public sealed class DeviceDiscoveryService : IDeviceDiscoveryService
                     return null;
                 }
 
+                CommunicationLogService.WriteText("INFO", endpoint, protocol.ToString(), FormatIdentityValues(identityResult.RawDeviceInfo));
                 diagnosticSink?.Invoke(new DeviceDiscoveryDiagnosticInfo(
                     endpoint,
                     protocol,
@@ -111,9 +112,11 @@ public sealed class DeviceDiscoveryService : IDeviceDiscoveryService
             {
                 using var discoveryScope = CommunicationLogService.BeginScope("在线识别");
                 using var failureScope = CommunicationLogService.BeginScope("识别失败");
-                // The formatted message is discarded; only the diagnostic sink receives the
-                // failure reason.
-                _ = $"站号={stationAddress}，串口参数={FormatSerialOptions(serialPortOptions)}，失败原因={exception.Message}";
+                CommunicationLogService.WriteText(
+                    "ERR",
+                    endpoint,
+                    protocol.ToString(),
+                    $"站号={stationAddress}，串口参数={FormatSerialOptions(serialPortOptions)}，失败原因={exception.Message}");
 
                 diagnosticSink?.Invoke(new DeviceDiscoveryDiagnosticInfo(
                     endpoint,
