@@ -77,7 +77,9 @@ public sealed class XlibParameterCatalogFactory : IParameterCatalogFactory
         var entry = archive.GetEntry(descriptor.LibraryFilePath);
         if (entry == null)
         {
-            throw new FileNotFoundException($"The catalog entry does not exist: {descriptor.LibraryFilePath}");
+            // A descriptor listed by the fallback has no entry here, so it goes back to the fallback.
+            return _fallbackFactory?.CreateCatalog(descriptor)
+                ?? throw new FileNotFoundException($"The catalog entry does not exist: {descriptor.LibraryFilePath}");
         }
 
         using var stream = entry.Open();
