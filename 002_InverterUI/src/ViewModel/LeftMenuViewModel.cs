@@ -166,7 +166,7 @@ namespace Inverter.UI.ViewModel
             // afterwards.
             var savedMainSessionId = _applicationHost.Sessions.CurrentSession?.SessionId;
             var configuredSessions = _applicationHost.Sessions.Sessions
-                .Where(session => session.ConfiguredProfile.Kind != ConnectionKind.Simulator)
+                .Where(session => session.ConfiguredProfile.Kind != ConnectionKind.Offline)
                 .ToArray();
             if (configuredSessions.Length == 0)
             {
@@ -267,7 +267,7 @@ namespace Inverter.UI.ViewModel
             }
             else
             {
-                _workspace.OpenDocument(pageKey, session.DisplayName, localPageKey: localPageKey, sessionId: session.SessionId);
+                _workspace.OpenDocument(pageKey, session.DisplayName, pageArgument: localPageKey, sessionId: session.SessionId);
             }
             if (sessionNode is not null && startupPage != StartupPageKind.SystemSettings)
             {
@@ -1205,7 +1205,7 @@ namespace Inverter.UI.ViewModel
                 // A simulator that is already disconnected only gets its node refreshed. Every
                 // other session is disconnected, and its node is refreshed even when the
                 // disconnect throws.
-                if (session.Profile.Kind == ConnectionKind.Simulator && session.ConnectionState == DeviceConnectionState.Disconnected)
+                if (session.Profile.Kind == ConnectionKind.Offline && session.ConnectionState == DeviceConnectionState.Disconnected)
                 {
                     UpdateDeviceConnectionVisual(deviceNode, session);
                     continue;
@@ -1838,7 +1838,7 @@ namespace Inverter.UI.ViewModel
                 return null;
             }
 
-            if (session.Profile.Kind == ConnectionKind.Simulator && session.ConnectionState == DeviceConnectionState.Disconnected)
+            if (session.Profile.Kind == ConnectionKind.Offline && session.ConnectionState == DeviceConnectionState.Disconnected)
             {
                 UpdateDeviceConnectionVisual(deviceNode, session);
                 return null;
@@ -1859,7 +1859,7 @@ namespace Inverter.UI.ViewModel
 
         private static async Task ConnectSessionWithProgressAsync(IDeviceSession session)
         {
-            if (session.ConfiguredProfile.Kind == ConnectionKind.Simulator)
+            if (session.ConfiguredProfile.Kind == ConnectionKind.Offline)
             {
                 await session.ConnectAsync();
                 return;
@@ -1878,7 +1878,7 @@ namespace Inverter.UI.ViewModel
 
         private async Task<bool> TryAutoConnectStartupSessionAsync(IDeviceSession session, TreeNodeModel? deviceNode)
         {
-            if (session.ConfiguredProfile.Kind == ConnectionKind.Simulator)
+            if (session.ConfiguredProfile.Kind == ConnectionKind.Offline)
             {
                 return false;
             }
@@ -1965,7 +1965,7 @@ namespace Inverter.UI.ViewModel
         /// </summary>
         private static async Task<bool> TryQuickProbeSessionBeforeConnectAsync(IDeviceSession session)
         {
-            if (session.ConfiguredProfile.Kind == ConnectionKind.Simulator || session.IsOnline)
+            if (session.ConfiguredProfile.Kind == ConnectionKind.Offline || session.IsOnline)
             {
                 return true;
             }
@@ -2065,7 +2065,7 @@ namespace Inverter.UI.ViewModel
         {
             // A session counts as offline when either its active or its configured profile is the
             // simulator.
-            return session.Profile.Kind == ConnectionKind.Simulator || session.ConfiguredProfile.Kind == ConnectionKind.Simulator;
+            return session.Profile.Kind == ConnectionKind.Offline || session.ConfiguredProfile.Kind == ConnectionKind.Offline;
         }
 
         private static void ShowOfflineRefreshMessage(string message)
@@ -2116,7 +2116,7 @@ namespace Inverter.UI.ViewModel
                 await session.DisconnectAsync(cancellationToken);
                 // After a serial disconnect the code waits 150 ms before returning. The wait uses
                 // the same token, so it can be cut short by the preparation timeout.
-                if (session.ConfiguredProfile.Kind == ConnectionKind.Serial)
+                if (session.ConfiguredProfile.Kind == ConnectionKind.SerialPort)
                 {
                     await Task.Delay(150, cancellationToken);
                 }

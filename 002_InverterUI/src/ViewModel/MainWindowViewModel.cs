@@ -477,7 +477,7 @@ namespace Inverter.UI.ViewModel
         {
             return protocol switch
             {
-                DeviceProtocolKind.PeltaroSerialProtocol => T("自定义串口通讯"),
+                DeviceProtocolKind.LegacyInverter => T("自定义串口通讯"),
                 DeviceProtocolKind.ModbusRtu => "ModbusRTU",
                 DeviceProtocolKind.EtherCat => "EtherCAT",
                 _ => protocol.ToString()

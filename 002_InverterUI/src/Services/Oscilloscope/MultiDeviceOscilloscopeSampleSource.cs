@@ -186,12 +186,12 @@ public sealed class MultiDeviceOscilloscopeSampleSource : IOscilloscopeSampleSou
     /// </summary>
     private static OscilloscopeChannelDefinition CreateNoSampleChannelDefinition(string sessionId, int index) => new(
         Key: $"{sessionId}:none:{index}",
-        Name: "不采样",
+        DisplayName: "不采样",
         ChannelCode: 0,
         Unit: string.Empty,
-        CoefficientCode: 0,
+        MinValue: 0,
+        MaxValue: 1,
         UnitCoefficient: 1,
-        Scale: 1,
         BitStart: 0,
         BitLength: 0,
         SessionId: sessionId);

@@ -26,7 +26,7 @@ public static class ServoCurveOscilloscopeCatalog
         ArgumentNullException.ThrowIfNull(session);
 
         // Only DtC2000 sessions can be servo sessions, whatever their identity strings say.
-        if (session.Profile.Protocol != DeviceProtocolKind.DtC2000)
+        if (session.Profile.Protocol != DeviceProtocolKind.ModbusRtu)
             return false;
 
         return LooksLikeServoIdentity(session.DeviceIdentity);

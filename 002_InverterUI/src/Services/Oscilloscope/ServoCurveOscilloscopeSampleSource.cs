@@ -358,10 +358,11 @@ public sealed class ServoCurveOscilloscopeSampleSource : IOscilloscopeSampleSour
         CancellationToken cancellationToken)
     {
         var definition = new ParameterDefinition(
-            key: $"ADDR-{address:X4}",
-            displayName: $"ADDR-{address:X4}",
-            unit: "RAW",
-            address: address);
+            Key: $"ADDR-{address:X4}",
+            DisplayName: $"ADDR-{address:X4}",
+            Group: string.Empty,
+            Address: address,
+            Unit: "RAW");
 
         await connection.WriteAsync(
             new[] { new ParameterWriteRequest(definition, value) },
@@ -374,10 +375,11 @@ public sealed class ServoCurveOscilloscopeSampleSource : IOscilloscopeSampleSour
         CancellationToken cancellationToken)
     {
         var definition = new ParameterDefinition(
-            key: $"ADDR-{address:X4}",
-            displayName: $"ADDR-{address:X4}",
-            unit: "RAW",
-            address: address);
+            Key: $"ADDR-{address:X4}",
+            DisplayName: $"ADDR-{address:X4}",
+            Group: string.Empty,
+            Address: address,
+            Unit: "RAW");
 
         var results = await connection.ReadAsync(new[] { definition }, cancellationToken);
         var value = results.FirstOrDefault();
@@ -423,10 +425,11 @@ public sealed class ServoCurveOscilloscopeSampleSource : IOscilloscopeSampleSour
             {
                 var address = (ushort)(startAddress + offset);
                 return new ParameterDefinition(
-                    key: $"ADDR-{address:X4}",
-                    displayName: $"ADDR-{address:X4}",
-                    unit: "RAW",
-                    address: address);
+                    Key: $"ADDR-{address:X4}",
+                    DisplayName: $"ADDR-{address:X4}",
+                    Group: string.Empty,
+                    Address: address,
+                    Unit: "RAW");
             })
             .ToList();
 

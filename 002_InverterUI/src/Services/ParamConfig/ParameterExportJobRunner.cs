@@ -298,7 +298,7 @@ internal static class ParameterImportSnapshotBuilder
 
         // The access and range checks only count when the text parsed. Text that fails to parse is
         // never writable.
-        var isWritable = parsedImportValue && definition.Access != ParameterAccess.None;
+        var isWritable = parsedImportValue && definition.Access != ParameterAccess.ReadOnly;
         var isWithinRange = parsedImportValue && IsWithinRange(definition, candidateValue);
         var canWrite = isWritable && isWithinRange;
         var normalizedImportValue = parsedImportValue

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Inverter.Core.Connections;
 using Inverter.Core.Parameters;
 using Inverter.Core.Sessions;
 using Inverter.UI.ViewModel.ParamConfig;
@@ -80,7 +81,7 @@ internal static class ParameterRowRuntimeBinder
             modifiedTimeCache.GetModifiedTime(session, sessionId, definition.Key),
             modifiedCountResolver?.Invoke(definition.Key) ?? 0,
             (value, modifiedTime) => stageValue(definition.Key, value, modifiedTime),
-            isReadOnly: !session.IsOnline);
+            isReadOnly: !session.IsOnline && session.Profile.Kind != ConnectionKind.Offline);
     }
 
     private static void SynchronizeRow(

@@ -26,18 +26,17 @@ public sealed class RunControlWriteQueueService : IDisposable
     /// </summary>
     private static readonly ParameterDefinition RunCommandDefinition = new(
         Key: "RUN-0x1100",
-        Name: "通讯控制命令字",
-        Library: "RUN",
+        DisplayName: "通讯控制命令字",
+        Group: "RUN",
         Address: RunCommandAddress,
-        RegisterCount: 1,
-        DefaultRawValue: 0,
-        Access: ParameterAccess.WriteOnly,
-        ChangeState: ParameterChangeState.ImmediateTake,
+        WordLength: 1,
+        DefaultValue: 0,
+        Access: ParameterAccess.ReadWrite,
+        ChangeState: ParameterChangeState.Run,
         Unit: string.Empty,
-        Remark: "首页运行控制按钮写入的通讯控制命令字。",
-        CanAttemptWrite: true,
-        K500RawValue: 0,
-        K900RawValue: 7);
+        Description: "首页运行控制按钮写入的通讯控制命令字。",
+        MinimumValue: 0,
+        MaximumValue: 7);
 
     /// <summary>
     /// 当前是否已有后台队列处理线程在执行。
@@ -111,7 +110,7 @@ public sealed class RunControlWriteQueueService : IDisposable
 
         // Offline or disconnected sessions fail before the duplicate guard runs, so a rejected
         // click never stamps a time and a retry after reconnecting is accepted immediately.
-        if (request.Session.Profile.Kind == ConnectionKind.Disconnected || !request.Session.IsOnline)
+        if (request.Session.Profile.Kind == ConnectionKind.Offline || !request.Session.IsOnline)
         {
             return Task.FromResult(RunControlWriteResult.Failed($"{request.Session.DisplayName} 当前未在线，不能下发运行控制命令。"));
         }

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Inverter.UI.Services.Settings;
 
 /// <summary>

@@ -296,7 +296,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
     private void RestoreXCursorsFromSeconds()
     {
         // Do not snap the cursor being actively dragged onto the sampling grid.
-        if (_draggingCursor is PlotCursorDragTarget.LeftX or PlotCursorDragTarget.RightX)
+        if (_draggingCursor is PlotCursorDragTarget.Left or PlotCursorDragTarget.Right)
         {
             // Restoring from seconds would round a dragged cursor to a sample index and make it
             // jump under the mouse.
@@ -381,7 +381,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
         return new OscilloscopeSampleConfiguration(
             viewModel?.SessionId,
             viewModel?.DeviceName,
-            viewModel?.CurrentSession?.Profile.Protocol ?? Inverter.Core.Connections.DeviceProtocolKind.Modbus,
+            viewModel?.CurrentSession?.Profile.Protocol ?? Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu,
             _baudRateCode,
             _sampleIntervalCode,
             _sampleIntervalMilliseconds,
@@ -463,14 +463,14 @@ public partial class CurveAcquisitionConfig : BaseUserControl
         var samplingProtocol = ResolveSamplingProtocol(configuredSessions);
         // Custom address-only channels are rejected under Modbus, though they pass the channel
         // filter used by the other protocols.
-        if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.Modbus &&
+        if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu &&
             configuredChannels.Any(channel => channel.ChannelCode == (int)McsParameterCode.Unavailable && channel.ParameterAddress > 0))
         {
             ShowOscilloscopePrompt("曲线采集启动失败：当前曲线采集不支持按参数地址自定义通道。");
             return;
         }
 
-        if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.Modbus)
+        if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu)
         {
             // Modbus sampling forces one shared baud rate onto the channels' configuration; servo
             // sampling uses the first session's serial baud rate.
@@ -550,7 +550,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
                 // otherwise parameter polling; other protocols are rejected.
                 return protocol switch
                 {
-                    Inverter.Core.Connections.DeviceProtocolKind.Modbus =>
+                    Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu =>
                         CreateLegacyOscilloscopeSampleSource(configuredSessions),
                     Inverter.Core.Connections.DeviceProtocolKind.Servo when ShouldUseServoCurveSampling(configuredSessions) =>
                         CreateServoCurveOscilloscopeSampleSource(configuredSessions[0]),

@@ -52,7 +52,7 @@ namespace Inverter.UI.View.CurveAcquisition
 
             var protocol = protocols[0];
             if (protocol != Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol &&
-                protocol != Inverter.Core.Connections.DeviceProtocolKind.Modbus)
+                protocol != Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu)
             {
                 errorMessage = "当前通讯方式不支持曲线采集。";
                 return false;
@@ -270,7 +270,7 @@ namespace Inverter.UI.View.CurveAcquisition
         private static bool IsSupportedOscilloscopeProtocol(Inverter.Core.Connections.DeviceProtocolKind protocol)
         {
             return protocol == Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol ||
-                   protocol == Inverter.Core.Connections.DeviceProtocolKind.Modbus;
+                   protocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu;
         }
 
         private void ApplySamplingPolicy()

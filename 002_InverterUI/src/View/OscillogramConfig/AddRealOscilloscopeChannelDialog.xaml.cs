@@ -232,8 +232,8 @@ public partial class AddRealOscilloscopeChannelDialog : Window
 
         // The check passes when either the live profile or the configured profile is Modbus, so a
         // session whose two profiles differ still accepts custom addresses.
-        if (device.Session.Profile.Protocol != Core.Connections.DeviceProtocolKind.Modbus
-            && device.Session.ConfiguredProfile.Protocol != Core.Connections.DeviceProtocolKind.Modbus)
+        if (device.Session.Profile.Protocol != Core.Connections.DeviceProtocolKind.ModbusRtu
+            && device.Session.ConfiguredProfile.Protocol != Core.Connections.DeviceProtocolKind.ModbusRtu)
         {
             AppMessageBox.ShowInfo(T("Ui.Oscilloscope.AddChannel.CustomAddressProtocolOnly|自定义地址只支持 Modbus RTU 参数轮询示波器。"), T("Ui.Oscilloscope.Title|示波器"), this);
             return;
@@ -502,9 +502,9 @@ public partial class AddRealOscilloscopeChannelDialog : Window
             groupName: $"0x{address:X4}",
             channelCode: 0,
             unit: parameterDefinition?.Unit ?? string.Empty,
-            coefficient: coefficient,
-            minimumValue: minimum,
-            maximumValue: maximum,
+            unitCoefficient: coefficient,
+            yMinimum: minimum,
+            yMaximum: maximum,
             parameterAddress: address,
             parameterKey: parameterDefinition?.Key);
     }

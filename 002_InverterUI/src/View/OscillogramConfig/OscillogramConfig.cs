@@ -572,7 +572,7 @@ public partial class OscillogramConfig : BaseUserControl
         // The mode is forced from the view model type, whatever the dialog returned.
         _samplingSettings = dialog.SelectedSettings with
         {
-            Mode = curveMode ? OscilloscopeSamplingMode.Curve : OscilloscopeSamplingMode.Oscilloscope
+            Mode = curveMode ? OscilloscopeSamplingMode.ServoCurveAcquisition : OscilloscopeSamplingMode.StandardOscilloscope
         };
         ApplySamplingPolicy();
         // The view window is moved to the latest data only when the X axis follows it.

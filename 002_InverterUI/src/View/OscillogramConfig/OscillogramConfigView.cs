@@ -80,7 +80,7 @@ public partial class OscillogramConfig
         return new Services.Oscilloscope.OscilloscopeSampleConfiguration(
             viewModel?.SessionId,
             viewModel?.DeviceName,
-            viewModel?.CurrentSession?.Profile.Protocol ?? DeviceProtocolKind.Legacy,
+            viewModel?.CurrentSession?.Profile.Protocol ?? DeviceProtocolKind.LegacyInverter,
             _baudRateCode,
             _sampleIntervalCode,
             _sampleIntervalMilliseconds,
@@ -146,7 +146,7 @@ public partial class OscillogramConfig
         // A Legacy channel with code 0 and a positive parameter address is a custom parameter
         // channel. Only the Modbus RTU polling path handles those, so it is rejected before
         // anything is paused.
-        if (samplingProtocol == DeviceProtocolKind.Legacy
+        if (samplingProtocol == DeviceProtocolKind.LegacyInverter
             && configuredChannels.Any(channel => channel.ChannelCode == 0 && channel.ParameterAddress > 0))
         {
             ShowOscilloscopePrompt("示波器启动失败：老 OSC 实时示波器不支持按参数地址自定义通道，请改用 Modbus RTU 参数轮询设备。");
@@ -155,7 +155,7 @@ public partial class OscillogramConfig
         // Legacy sampling always runs at RequiredConcurrentSamplingBaudRate and pushes that rate
         // back to the channels' devices. Modbus RTU keeps the first session's own rate, which the
         // consistency check has already made uniform.
-        if (samplingProtocol == DeviceProtocolKind.Legacy)
+        if (samplingProtocol == DeviceProtocolKind.LegacyInverter)
         {
             _baudRateCode = ResolveBaudRateCode(RequiredConcurrentSamplingBaudRate);
             SyncConfiguredSamplingBaudRate(viewModel, configuredChannels, RequiredConcurrentSamplingBaudRate);
@@ -231,7 +231,7 @@ public partial class OscillogramConfig
                 // session qualifies.
                 return ResolveSamplingProtocol(configuredSessions) switch
                 {
-                    DeviceProtocolKind.Legacy => CreateLegacyOscilloscopeSampleSource(configuredSessions),
+                    DeviceProtocolKind.LegacyInverter => CreateLegacyOscilloscopeSampleSource(configuredSessions),
                     DeviceProtocolKind.ModbusRtu => ShouldUseServoCurveSampling(configuredSessions)
                         ? CreateServoCurveOscilloscopeSampleSource(configuredSessions[0])
                         : CreateModbusPollingOscilloscopeSampleSource(configuredSessions),
@@ -415,7 +415,7 @@ public partial class OscillogramConfig
         }
 
         var protocol = protocols[0];
-        if (protocol != DeviceProtocolKind.Legacy && protocol != DeviceProtocolKind.ModbusRtu)
+        if (protocol != DeviceProtocolKind.LegacyInverter && protocol != DeviceProtocolKind.ModbusRtu)
         {
             errorMessage = T("当前通讯方式不支持示波器采样。");
             return false;

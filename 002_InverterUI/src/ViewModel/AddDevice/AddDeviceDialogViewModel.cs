@@ -12,6 +12,7 @@ using Inverter.UI.View.Dialogs;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using System.IO.Ports;
 using System.Windows;
 
@@ -156,14 +157,14 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
         // Endpoints are stored upper-cased and trimmed, so " com3" and "COM3" count as the same
         // port.
         _existingSerialEndpoints = applicationHost.Sessions.Sessions
-            .Where(session => session.ConfiguredProfile.Kind == ConnectionKind.Serial)
+            .Where(session => session.ConfiguredProfile.Kind == ConnectionKind.SerialPort)
             .Select(session => NormalizeEndpoint(session.ConfiguredProfile.Endpoint))
             .Where(endpoint => !string.IsNullOrWhiteSpace(endpoint))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Several sessions may share a port. Their owner labels are joined into one entry per
         // normalised endpoint, with duplicates removed case-insensitively.
         _existingSerialEndpointOwners = applicationHost.Sessions.Sessions
-            .Where(session => session.ConfiguredProfile.Kind == ConnectionKind.Serial)
+            .Where(session => session.ConfiguredProfile.Kind == ConnectionKind.SerialPort)
             .Select(session => new
             {
                 Endpoint = NormalizeEndpoint(session.ConfiguredProfile.Endpoint),
@@ -178,13 +179,13 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
         // Serial sessions without a port cannot clash by port. Their station addresses are kept
         // instead, so two port-less devices cannot share an address.
         _existingSerialBlankEndpointStationAddresses = applicationHost.Sessions.Sessions
-            .Where(session => session.ConfiguredProfile.Kind == ConnectionKind.Serial)
+            .Where(session => session.ConfiguredProfile.Kind == ConnectionKind.SerialPort)
             .Where(session => string.IsNullOrWhiteSpace(NormalizeEndpoint(session.ConfiguredProfile.Endpoint)))
             .Select(session => session.ConfiguredProfile.StationAddress)
             .ToHashSet();
         CommunicationModeOptions =
         [
-            new NamedOption<DeviceProtocolKind>(DeviceProtocolKind.Legacy, GetCommunicationTypeDisplayName(DeviceProtocolKind.Legacy)),
+            new NamedOption<DeviceProtocolKind>(DeviceProtocolKind.LegacyInverter, GetCommunicationTypeDisplayName(DeviceProtocolKind.LegacyInverter)),
             new NamedOption<DeviceProtocolKind>(DeviceProtocolKind.ModbusRtu, GetCommunicationTypeDisplayName(DeviceProtocolKind.ModbusRtu))
         ];
         // The endpoint collections must exist before RefreshSerialEndpointOptions fills them. Both
@@ -433,7 +434,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
                 endpoints,
                 serialPortOptionCandidates,
                 stationAddress,
-                OnDiscoveryDiagnostic: null));
+                DiagnosticSink: null));
 
             var addedCount = 0;
             var mismatchedSeriesCount = 0;
@@ -477,7 +478,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
                     uniqueDeviceName,
                     matchedDescriptor!,
                     matchedProfile,
-                    isReadOnly: true);
+                    ShouldReadParametersAfterAdd: true);
                 PendingDevices.Add(new AddDevicePendingItem(
                     plan,
                     device.DeviceIdentity.ModelName,
@@ -944,7 +945,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
     /// </summary>
     private void ApplyProtocolDefaults(bool forceEndpointRefresh)
     {
-        var protocol = SelectedCommunicationMode?.Value ?? DeviceProtocolKind.Legacy;
+        var protocol = SelectedCommunicationMode?.Value ?? DeviceProtocolKind.LegacyInverter;
         var defaults = GetDefaultSerialOptions(protocol);
         SelectedBaudRate = defaults.BaudRate;
         SelectedDataBits = defaults.DataBits;
@@ -964,7 +965,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
 
     private void ApplyOnlineProtocolDefaults(bool forceEndpointRefresh)
     {
-        var protocol = OnlineSelectedCommunicationMode?.Value ?? DeviceProtocolKind.Legacy;
+        var protocol = OnlineSelectedCommunicationMode?.Value ?? DeviceProtocolKind.LegacyInverter;
         var defaults = GetDefaultSerialOptions(protocol);
         OnlineSelectedBaudRate = defaults.BaudRate;
         OnlineSelectedDataBits = defaults.DataBits;
@@ -1118,7 +1119,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
             deviceName,
             descriptor,
             profile,
-            isReadOnly: false);
+            ShouldReadParametersAfterAdd: false);
 
         item = new AddDevicePendingItem(
             plan,
@@ -1234,7 +1235,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
         };
 
         var candidates = new List<SerialPortOptions>();
-        var protocol = OnlineSelectedCommunicationMode?.Value ?? DeviceProtocolKind.Legacy;
+        var protocol = OnlineSelectedCommunicationMode?.Value ?? DeviceProtocolKind.LegacyInverter;
         if (protocol == DeviceProtocolKind.ModbusRtu)
         {
             foreach (var option in BuildPreferredModbusProbeCandidates(selectedOptions))
@@ -1362,7 +1363,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
     {
         return protocol switch
         {
-            DeviceProtocolKind.Legacy => T("自定义串口通讯"),
+            DeviceProtocolKind.LegacyInverter => T("自定义串口通讯"),
             DeviceProtocolKind.ModbusRtu => T("ModbusRTU通讯"),
             DeviceProtocolKind.EtherCat => "EtherCAT",
             _ => protocol.ToString()
@@ -1571,7 +1572,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
 
         return _existingSerialEndpoints.Contains(normalizedEndpoint)
                || PendingDevices.Any(item =>
-                   item.Plan.Profile.Kind == ConnectionKind.Serial &&
+                   item.Plan.Profile.Kind == ConnectionKind.SerialPort &&
                    string.Equals(NormalizeEndpoint(item.Plan.Profile.Endpoint), normalizedEndpoint, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -1628,7 +1629,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
 
         var pendingOwners = PendingDevices
             .Where(item =>
-                item.Plan.Profile.Kind == ConnectionKind.Serial &&
+                item.Plan.Profile.Kind == ConnectionKind.SerialPort &&
                 string.Equals(NormalizeEndpoint(item.Plan.Profile.Endpoint), normalizedEndpoint, StringComparison.OrdinalIgnoreCase))
             .Select(item => item.DeviceName)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -1642,7 +1643,7 @@ public sealed partial class AddDeviceDialogViewModel : BaseViewModel
     {
         return _existingSerialBlankEndpointStationAddresses.Contains(stationAddress)
                || PendingDevices.Any(item =>
-                   item.Plan.Profile.Kind == ConnectionKind.Serial &&
+                   item.Plan.Profile.Kind == ConnectionKind.SerialPort &&
                    string.IsNullOrWhiteSpace(NormalizeEndpoint(item.Plan.Profile.Endpoint)) &&
                    item.Plan.Profile.StationAddress == stationAddress);
     }

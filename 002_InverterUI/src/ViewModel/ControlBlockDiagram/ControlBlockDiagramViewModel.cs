@@ -649,13 +649,13 @@ public sealed partial class ControlBlockDiagramViewModel : DockDocumentViewModel
     /// follows the new session once the diagram is rebuilt.
     /// </summary>
     private FlowParameterDiagramItem P(double x, double y, string key, string label, double width)
-        => new(x, y, width, key, label, _session);
+        => new(x, y, width, key, label, _session, readOnlyOverride: false);
 
     /// <summary>
     /// Same as P, but the item is flagged read-only, as for a monitored value.
     /// </summary>
     private FlowParameterDiagramItem ReadOnlyP(double x, double y, string key, string label, double width)
-        => new(x, y, width, key, label, _session, isReadOnly: true);
+        => new(x, y, width, key, label, _session, readOnlyOverride: true);
 
     private static FlowValueDiagramItem Box(double x, double y, string label, string value, double width)
         => new(x, y, width, label, value);

@@ -81,7 +81,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     {
         return
         [
-            new NamedOption<DeviceProtocolKind>(DeviceProtocolKind.LegacyOsc, T("Ui.ControlPanel.Protocol.LegacyOsc|自定义串口通讯")),
+            new NamedOption<DeviceProtocolKind>(DeviceProtocolKind.LegacyInverter, T("Ui.ControlPanel.Protocol.LegacyOsc|自定义串口通讯")),
             new NamedOption<DeviceProtocolKind>(DeviceProtocolKind.ModbusRtu, "Modbus RTU")
         ];
     }
@@ -199,7 +199,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         }
         // This only applies to serial profiles, and the session must also give exclusive
         // connection access, checked next.
-        if (session.ConfiguredProfile.Kind != ConnectionKind.Serial)
+        if (session.ConfiguredProfile.Kind != ConnectionKind.SerialPort)
         {
             BaudRateSwitchResultText = T("Ui.ControlPanel.ReadWrite.BaudRateSerialOnly|切换波特率仅支持串口连接设备。");
             return;
@@ -320,7 +320,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     [RelayCommand]
     private void SaveCommunicationSettings()
     {
-        TrySaveCommunicationSettingsCore(showDialog: true, out _);
+        TrySaveCommunicationSettingsCore(showSuccessStatusMessage: true, out _);
     }
 
     [RelayCommand]
@@ -335,7 +335,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
 
         // Settings are saved without a dialog so the connection uses the values currently entered;
         // a save failure stops the connect.
-        if (!TrySaveCommunicationSettingsCore(showDialog: false, out var saveError))
+        if (!TrySaveCommunicationSettingsCore(showSuccessStatusMessage: false, out var saveError))
         {
             StatusMessage = saveError ?? T("Ui.ControlPanel.Connect.SaveFailed|通讯配置保存失败。");
             return;
@@ -461,7 +461,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     [RelayCommand]
     private void RefreshSerialPorts()
     {
-        RefreshSerialEndpointOptions(refreshAvailablePorts: true);
+        RefreshSerialEndpointOptions(preserveSelection: true);
         // The count is read after the refresh, so it reflects the newly detected ports.
         StatusMessage = SerialEndpointOptions.Count == 0
             ? T("Ui.ControlPanel.SerialPorts.NoneDetected|当前未检测到可用串口。")

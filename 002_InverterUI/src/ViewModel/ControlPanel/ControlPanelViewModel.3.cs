@@ -301,7 +301,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             1,
             0,
             ParameterAccess.ReadWrite,
-            ParameterChangeState.StopOnly,
+            ParameterChangeState.Stop,
             string.Empty,
             T("Ui.ControlPanel.ReadWrite.TempParameterDescription|控制面板读写测试临时参数。"),
             true,
@@ -361,7 +361,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     {
         return session is not null
                && session.ConnectionState != DeviceConnectionState.Connected
-               && session.ConfiguredProfile.Kind == ConnectionKind.Serial;
+               && session.ConfiguredProfile.Kind == ConnectionKind.SerialPort;
     }
 
     /// <summary>
@@ -585,16 +585,16 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
 
     private IReadOnlyList<DeviceProtocolKind> BuildSerialProtocolSearchOrder()
     {
-        var selectedProtocol = SelectedProtocol?.Value ?? DeviceProtocolKind.Inverter;
+        var selectedProtocol = SelectedProtocol?.Value ?? DeviceProtocolKind.LegacyInverter;
         var protocols = new List<DeviceProtocolKind>();
         // The selected protocol goes first only if it is serial; for EtherCAT the search still
         // tries both serial protocols in the default order.
-        if (selectedProtocol is DeviceProtocolKind.Inverter or DeviceProtocolKind.ModbusRtu)
+        if (selectedProtocol is DeviceProtocolKind.LegacyInverter or DeviceProtocolKind.ModbusRtu)
         {
             protocols.Add(selectedProtocol);
         }
 
-        foreach (var protocol in new[] { DeviceProtocolKind.Inverter, DeviceProtocolKind.ModbusRtu })
+        foreach (var protocol in new[] { DeviceProtocolKind.LegacyInverter, DeviceProtocolKind.ModbusRtu })
         {
             if (!protocols.Contains(protocol))
             {

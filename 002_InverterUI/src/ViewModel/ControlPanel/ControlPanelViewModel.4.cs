@@ -46,7 +46,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
 
         // Serial links get a 150 ms pause after disconnecting, before the next connect attempt on
         // the port; Ethernet links continue at once.
-        if (session.ConfiguredProfile.Kind == ConnectionKind.Serial)
+        if (session.ConfiguredProfile.Kind == ConnectionKind.SerialPort)
         {
             await Task.Delay(150, cancellationToken);
         }
@@ -148,7 +148,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     private static async Task ConnectSessionWithProgressAsync(IDeviceSession session)
     {
         // Ethernet connects without the progress dialog and without the connect timeout.
-        if (session.ConfiguredProfile.Kind == ConnectionKind.Ethernet)
+        if (session.ConfiguredProfile.Kind == ConnectionKind.EtherCat)
         {
             await session.ConnectAsync();
             return;

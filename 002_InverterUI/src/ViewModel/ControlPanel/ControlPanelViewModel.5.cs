@@ -64,7 +64,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             // a first selection and does not close parameter documents.
             _lastSelectedDeviceSessionId = null;
             ClearSelectedDeviceInformation();
-            RefreshSelectedCommunicationParameterDisplay(force: false);
+            RefreshSelectedCommunicationParameterDisplay(preservePendingEdit: false);
             return;
         }
 
@@ -109,7 +109,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         // 设备会话首次刷新完成前保持待赋值占位；
         // 一旦会话上下文已就绪，就允许联动把设备型号、固件版本和波特率覆盖到这三个下拉框上。
         RefreshSelectedCommunicationParameterDisplay(
-            force: _isRefreshingDeviceOptions
+            preservePendingEdit: _isRefreshingDeviceOptions
                 || _hasPendingCommunicationParameterEdit
                 || _isCommunicationParameterPickerOpen);
         // Recorded last, after all refreshes, so the comparison above on the next change still
@@ -138,7 +138,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         // Picking a different parameter drops any pending edit, so the non-forced refresh below
         // may load the device's read-back value into the input box.
         _hasPendingCommunicationParameterEdit = false;
-        RefreshSelectedCommunicationParameterDisplay(force: false);
+        RefreshSelectedCommunicationParameterDisplay(preservePendingEdit: false);
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             value,
             minimum: 0,
             maximum: ushort.MaxValue,
-            fallback: ReadWriteAddressValue);
+            fallbackValue: ReadWriteAddressValue);
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             value,
             minimum: 1,
             maximum: 16,
-            fallback: ReadWriteLengthValue);
+            fallbackValue: ReadWriteLengthValue);
     }
 
     /// <summary>

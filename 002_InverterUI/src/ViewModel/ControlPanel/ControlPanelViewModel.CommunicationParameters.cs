@@ -455,30 +455,30 @@ public partial class ControlPanelViewModel
         return new[]
         {
             new CommunicationParameterOptionViewModel(new CommunicationParameterDefinitionMetadata(
-                key: "P0-02",
-                displayName: T("Ui.ControlPanel.CommunicationParameter.StartModeItem|启动方式选择：P0-02"),
-                shortName: T("Ui.ControlPanel.CommunicationParameter.StartMode|启动方式选择"),
-                address: 0x0002,
-                minimumValue: 0,
-                maximumValue: 2,
-                unit: string.Empty,
-                description: T("Ui.ControlPanel.CommunicationParameter.StartModeDescription|速度模式运行命令通道选择。"),
-                options: new[]
+                Key: "P0-02",
+                DisplayText: T("Ui.ControlPanel.CommunicationParameter.StartModeItem|启动方式选择：P0-02"),
+                DisplayName: T("Ui.ControlPanel.CommunicationParameter.StartMode|启动方式选择"),
+                Address: 0x0002,
+                MinimumValue: 0,
+                MaximumValue: 2,
+                Unit: string.Empty,
+                Description: T("Ui.ControlPanel.CommunicationParameter.StartModeDescription|速度模式运行命令通道选择。"),
+                Options: new[]
                 {
                     new ParameterOption(0, T("Ui.ControlPanel.CommunicationParameter.Option.KeypadRun|操作面板运行通道")),
                     new ParameterOption(1, T("Ui.ControlPanel.CommunicationParameter.Option.TerminalRun|端子运行命令通道")),
                     new ParameterOption(2, T("Ui.ControlPanel.CommunicationParameter.Option.CommunicationRun|通讯运行命令通道"))
                 })),
             new CommunicationParameterOptionViewModel(new CommunicationParameterDefinitionMetadata(
-                key: "P0-03",
-                displayName: T("Ui.ControlPanel.CommunicationParameter.FrequencySourceItem|设定频率源选择：P0-03"),
-                shortName: T("Ui.ControlPanel.CommunicationParameter.FrequencySource|设定频率源选择"),
-                address: 0x0003,
-                minimumValue: 0,
-                maximumValue: 11,
-                unit: string.Empty,
-                description: T("Ui.ControlPanel.CommunicationParameter.FrequencySourceDescription|主频率源 A 输入通道选择。"),
-                options: new[]
+                Key: "P0-03",
+                DisplayText: T("Ui.ControlPanel.CommunicationParameter.FrequencySourceItem|设定频率源选择：P0-03"),
+                DisplayName: T("Ui.ControlPanel.CommunicationParameter.FrequencySource|设定频率源选择"),
+                Address: 0x0003,
+                MinimumValue: 0,
+                MaximumValue: 11,
+                Unit: string.Empty,
+                Description: T("Ui.ControlPanel.CommunicationParameter.FrequencySourceDescription|主频率源 A 输入通道选择。"),
+                Options: new[]
                 {
                     new ParameterOption(0, T("Ui.ControlPanel.CommunicationParameter.Option.DigitalNoMemory|数字设定（掉电不记忆）")),
                     new ParameterOption(1, T("Ui.ControlPanel.CommunicationParameter.Option.DigitalMemory|数字设定（掉电记忆）")),
@@ -494,25 +494,25 @@ public partial class ControlPanelViewModel
                     new ParameterOption(11, T("Ui.ControlPanel.CommunicationParameter.Option.LedKnob|带旋钮 LED 面板下旋钮给定（3730 及以上版本支持）"))
                 })),
             new CommunicationParameterOptionViewModel(new CommunicationParameterDefinitionMetadata(
-                key: "COMM-1000",
-                displayName: T("Ui.ControlPanel.CommunicationParameter.CommunicationFrequencyItem|通讯给定频率：1000H"),
-                shortName: T("Ui.ControlPanel.CommunicationParameter.CommunicationFrequency|通讯给定频率"),
-                address: 0x1000,
-                minimumValue: 0,
-                maximumValue: 10000,
-                unit: string.Empty,
-                description: T("Ui.ControlPanel.CommunicationParameter.CommunicationFrequencyDescription|设置范围 0～10000，即 0.00%～100.00%。设定频率（Hz）= Data × 最大输出频率 P0-13 / 10000。"),
-                options: Array.Empty<ParameterOption>())),
+                Key: "COMM-1000",
+                DisplayText: T("Ui.ControlPanel.CommunicationParameter.CommunicationFrequencyItem|通讯给定频率：1000H"),
+                DisplayName: T("Ui.ControlPanel.CommunicationParameter.CommunicationFrequency|通讯给定频率"),
+                Address: 0x1000,
+                MinimumValue: 0,
+                MaximumValue: 10000,
+                Unit: string.Empty,
+                Description: T("Ui.ControlPanel.CommunicationParameter.CommunicationFrequencyDescription|设置范围 0～10000，即 0.00%～100.00%。设定频率（Hz）= Data × 最大输出频率 P0-13 / 10000。"),
+                Options: Array.Empty<ParameterOption>())),
             new CommunicationParameterOptionViewModel(new CommunicationParameterDefinitionMetadata(
-                key: "PC-00",
-                displayName: T("Ui.ControlPanel.CommunicationParameter.JogFrequencyItem|点动频率：PC-00"),
-                shortName: T("Ui.ControlPanel.CommunicationParameter.JogFrequency|点动频率"),
-                address: 0x0C00,
-                minimumValue: 0,
-                maximumValue: 50000,
-                unit: "0.01Hz",
-                description: T("Ui.ControlPanel.CommunicationParameter.JogFrequencyDescription|设置范围 0.00～最大输出频率 P0-13。"),
-                options: Array.Empty<ParameterOption>()))
+                Key: "PC-00",
+                DisplayText: T("Ui.ControlPanel.CommunicationParameter.JogFrequencyItem|点动频率：PC-00"),
+                DisplayName: T("Ui.ControlPanel.CommunicationParameter.JogFrequency|点动频率"),
+                Address: 0x0C00,
+                MinimumValue: 0,
+                MaximumValue: 50000,
+                Unit: "0.01Hz",
+                Description: T("Ui.ControlPanel.CommunicationParameter.JogFrequencyDescription|设置范围 0.00～最大输出频率 P0-13。"),
+                Options: Array.Empty<ParameterOption>()))
         };
     }
 
@@ -621,20 +621,18 @@ public partial class ControlPanelViewModel
         // "COMM". A key without a dash also gives "COMM". The default is the minimum, or 0 when
         // there is no minimum. Each entry is a single read-write word, modifiable at any time.
         return new ParameterDefinition(
-            key: metadata.Key,
-            name: metadata.DisplayName,
-            group: metadata.Key.Contains('-', StringComparison.Ordinal) ? metadata.Key.Split('-', 2)[0] : "COMM",
-            address: metadata.Address,
-            length: 1,
-            defaultValue: metadata.MinimumValue ?? 0,
-            access: ParameterAccess.ReadWrite,
-            changeState: ParameterChangeState.AnyTimeModifiable,
-            unit: metadata.Unit,
-            description: metadata.Description,
-            isBit: false,
-            options: metadata.Options,
-            minimumValue: metadata.MinimumValue,
-            maximumValue: metadata.MaximumValue,
-            isWordValue: true);
+            Key: metadata.Key,
+            DisplayName: metadata.DisplayName,
+            Group: metadata.Key.Contains('-', StringComparison.Ordinal) ? metadata.Key.Split('-', 2)[0] : "COMM",
+            Address: metadata.Address,
+            WordLength: 1,
+            DefaultValue: metadata.MinimumValue ?? 0,
+            Access: ParameterAccess.ReadWrite,
+            ChangeState: ParameterChangeState.Run,
+            Unit: metadata.Unit,
+            Description: metadata.Description,
+            Options: metadata.Options,
+            MinimumValue: metadata.MinimumValue,
+            MaximumValue: metadata.MaximumValue);
     }
 }

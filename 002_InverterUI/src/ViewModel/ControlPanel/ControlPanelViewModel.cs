@@ -336,7 +336,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     /// 构造控制面板文档 ViewModel。
     /// </summary>
     public ControlPanelViewModel(InverterApplicationHost applicationHost, MonitoringPauseCoordinatorService monitoringPauseCoordinatorService, RunControlCoordinatorService runControlCoordinator, DocumentNavigationRequest request)
-        : base(PageKey, T("Ui.ControlPanel.Title|控制面板"), request.ResolveRegion(DockDocumentRegion.Center), isClosable: true)
+        : base(PageKey, T("Ui.ControlPanel.Title|控制面板"), request.ResolveRegion(DockDocumentRegion.Center), canClose: true)
     {
         _applicationHost = applicationHost;
         _monitoringPauseCoordinatorService = monitoringPauseCoordinatorService;
@@ -374,9 +374,9 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         // reachable from it until they are removed.
         _applicationHost.Sessions.SessionsChanged += Sessions_SessionsChanged;
         _applicationHost.Sessions.CurrentSessionChanged += Sessions_CurrentSessionChanged;
-        // Only the saved port names are listed here; physical ports are not probed while the page
-        // is being constructed.
-        RefreshSerialEndpointOptions(probePhysicalPorts: false);
+        // The port list is filled without touching the endpoint text, which the device selection
+        // below loads from the session.
+        RefreshSerialEndpointOptions(preserveSelection: false);
         // The device list is built last, after the protocol, parity, baud rate and parameter
         // options exist, so selecting the requested session can fill those fields from it.
         RefreshDeviceOptions(request.SessionId);

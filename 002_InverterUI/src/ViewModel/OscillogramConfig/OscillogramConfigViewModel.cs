@@ -45,7 +45,7 @@ public class OscillogramConfigViewModel : DockDocumentViewModel
         DocumentNavigationRequest request,
         string pageKey,
         string title)
-        : base(pageKey, title, request.ResolveRegion(DockDocumentRegion.Center), dockCaptionHidden: true)
+        : base(pageKey, title, request.ResolveRegion(DockDocumentRegion.Center))
     {
         _applicationHost = applicationHost;
         _statusMonitorService = statusMonitorService;
@@ -140,7 +140,7 @@ public class OscillogramConfigViewModel : DockDocumentViewModel
         SubscribeProjectSessions();
         var session = _applicationHost.Sessions.CurrentSession;
         // Follows the new current session, clearing device name and session id when there is none.
-        ApplyNavigation(new DocumentNavigationRequest(_documentPageKey, session?.DisplayName, session?.SessionId, Region: Region));
+        ApplyNavigation(new DocumentNavigationRequest(_documentPageKey, session?.DisplayName, session?.SessionId, PreferredRegion: Region));
     }
 
     /// <summary>

@@ -660,7 +660,7 @@ namespace Inverter.UI.ViewModel.ParamConfig
                     // A successful write to a parameter that needs a restart is marked so the user
                     // knows the new value is not active yet.
                     if (result.Success
-                        && request.Definition.ChangeState is ParameterChangeState.RestartRequired or ParameterChangeState.StopAndRestartRequired)
+                        && request.Definition.ChangeState is ParameterChangeState.PowerCycle or ParameterChangeState.PowerCycleLocked)
                     {
                         resultText += "（需重新上电后生效）";
                     }

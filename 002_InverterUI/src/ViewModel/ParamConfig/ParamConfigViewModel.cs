@@ -884,7 +884,7 @@ namespace Inverter.UI.ViewModel.ParamConfig
             var dialog = new View.RecipeExport.MultiRecipeDownloadResultDialog(
                 new ViewModel.RecipeExport.MultiRecipeDownloadResultDialogViewModel(
                     parameterResults,
-                    isFunctionCodeDownload: true))
+                    isFunctionCodeImportResult: true))
             {
                 Title = UiLanguageService.Instance.Translate("功能码导入结果"),
                 Owner = System.Windows.Application.Current?.Windows
@@ -1517,7 +1517,7 @@ namespace Inverter.UI.ViewModel.ParamConfig
             var effectiveDelayedKeys = parameterKeys
                 .Where(key => session.Catalog.TryGetDefinition(key, out var definition)
                               && definition is not null
-                              && definition.ChangeState is ParameterChangeState.StopOrPowerCycle or ParameterChangeState.Power)
+                              && definition.ChangeState is ParameterChangeState.PowerCycleLocked or ParameterChangeState.PowerCycle)
                 .ToArray();
             if (effectiveDelayedKeys.Length == 0)
             {

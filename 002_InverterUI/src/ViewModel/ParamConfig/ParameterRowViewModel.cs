@@ -81,7 +81,8 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
         DateTime? modifiedTime,
         int modifiedCount,
         Action<long, DateTime?> stageValue,
-        bool showModifiedTimeWhilePending = true)
+        bool showModifiedTimeWhilePending = true,
+        bool isReadOnly = false)
     {
         Key = definition.Key;
         // The field stays null when no decimal digit rule can be built from the options.
@@ -103,7 +104,7 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
         MaximumValueText = definition.MaximumValue.HasValue ? FormatDisplayNumber(definition.MaximumValue.Value) : string.Empty;
         ReadWriteModeText = Localization.UiLanguageService.Instance.Translate(BuildReadWriteModeText(definition.Access, definition.ChangeState));
         AccessIconSource = BuildAccessIconSource(definition.Access, definition.ChangeState);
-        CanEdit = definition.Access != ParameterAccess.ReadOnly;
+        CanEdit = !isReadOnly && definition.Access != ParameterAccess.ReadOnly;
         // Digit-coded parameters get no options, so they always use the text editor.
         Options = IsDirectDigitInputParameter
             ? Array.Empty<ParameterOption>()
@@ -1292,8 +1293,8 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
         {
             ParameterChangeState.Stop => "停机后可改，立即生效",
             ParameterChangeState.Run => "运行中可改，立即生效",
-            ParameterChangeState.ReadOnly => "运行中可改，重新上电生效",
-            ParameterChangeState.StopRestart => "停机后可改，重新上电生效",
+            ParameterChangeState.PowerCycle => "运行中可改，重新上电生效",
+            ParameterChangeState.PowerCycleLocked => "停机后可改，重新上电生效",
             _ => "运行中可改，立即生效"
         };
     }
@@ -1309,8 +1310,8 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
         {
             ParameterChangeState.Stop => "/Inverter.UI;component/Image/NotWritableDuringOperation.png",
             ParameterChangeState.Run => "/Inverter.UI;component/Image/ReadAndWrite.png",
-            ParameterChangeState.ReadOnly => "/Inverter.UI;component/Image/ReadAndWrite.png",
-            ParameterChangeState.StopRestart => "/Inverter.UI;component/Image/NotWritableDuringOperation.png",
+            ParameterChangeState.PowerCycle => "/Inverter.UI;component/Image/ReadAndWrite.png",
+            ParameterChangeState.PowerCycleLocked => "/Inverter.UI;component/Image/NotWritableDuringOperation.png",
             _ => "/Inverter.UI;component/Image/ReadAndWrite.png"
         };
     }

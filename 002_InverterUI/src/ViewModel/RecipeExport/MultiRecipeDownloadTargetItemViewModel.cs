@@ -174,13 +174,13 @@ internal sealed partial class MultiRecipeDownloadTargetItemViewModel : BaseViewM
     {
         // A session whose active profile kind is None falls back to its configured profile, so
         // offline rows still show an address.
-        var profile = session.Profile.Kind == ConnectionKind.None
+        var profile = session.Profile.Kind == ConnectionKind.Offline
             ? session.ConfiguredProfile
             : session.Profile;
         // An endpoint containing a dot, or any endpoint on Ethernet, is shown as is; otherwise the
         // station address is shown.
         if (!string.IsNullOrWhiteSpace(profile.Endpoint)
-            && (profile.Endpoint.Contains('.') || profile.Kind == ConnectionKind.Ethernet))
+            && (profile.Endpoint.Contains('.') || profile.Kind == ConnectionKind.EtherCat))
         {
             return profile.Endpoint;
         }

@@ -47,7 +47,7 @@ namespace Inverter.UI.ViewModel.RecipeExport
         {
             // For a Local session the configured profile is shown instead of the live one, so the
             // row reports the target the user set up rather than the local link.
-            var connectionProfile = session.Profile.Kind == ConnectionKind.Local
+            var connectionProfile = session.Profile.Kind == ConnectionKind.Offline
                 ? session.ConfiguredProfile
                 : session.Profile;
 
@@ -56,7 +56,7 @@ namespace Inverter.UI.ViewModel.RecipeExport
                 // An endpoint with a dot, or any Ethernet endpoint, is treated as an address and
                 // shown as is; other endpoints such as a serial port name fall back to the station
                 // number.
-                if (connectionProfile.Endpoint.Contains('.') || connectionProfile.Kind == ConnectionKind.Ethernet)
+                if (connectionProfile.Endpoint.Contains('.') || connectionProfile.Kind == ConnectionKind.EtherCat)
                 {
                     return connectionProfile.Endpoint;
                 }
@@ -69,7 +69,7 @@ namespace Inverter.UI.ViewModel.RecipeExport
 
         private static string ResolveEndpointText(IDeviceSession session)
         {
-            var connectionProfile = session.Profile.Kind == ConnectionKind.Local
+            var connectionProfile = session.Profile.Kind == ConnectionKind.Offline
                 ? session.ConfiguredProfile
                 : session.Profile;
 

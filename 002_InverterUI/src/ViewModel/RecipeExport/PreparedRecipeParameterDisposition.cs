@@ -20,5 +20,7 @@ internal enum PreparedRecipeParameterDisposition
     CommandParameter,
     MissingDefinition,
     InvalidValue,
-    OutOfRange
+    OutOfRange,
+    ForceWritable,
+    ConfidentialValueUnavailable
 }

@@ -32,7 +32,7 @@ public partial class StatusParamViewModel : DockDocumentViewModel
         InverterApplicationHost applicationHost,
         StatusMonitorBackgroundService statusMonitorService,
         DocumentNavigationRequest request)
-        : base(PageKey, ComposeTitle(request.DeviceName), request.ResolveRegion(DockDocumentRegion.Right), isMultiInstance: true)
+        : base(PageKey, ComposeTitle(request.DeviceName), request.ResolveRegion(DockDocumentRegion.Right))
     {
         _applicationHost = applicationHost;
         _statusMonitorService = statusMonitorService;
@@ -150,8 +150,7 @@ public partial class StatusParamViewModel : DockDocumentViewModel
             actualValue,
             null,
             null,
-            static (value, updatedAt) => { },
-            persistChanges: true)
+            static (value, updatedAt) => { })
         {
             IsChecked = favoriteKeys.Contains(definition.Key)
         };

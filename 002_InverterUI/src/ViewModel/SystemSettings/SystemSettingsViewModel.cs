@@ -17,7 +17,7 @@ public sealed partial class SystemSettingsViewModel : DockDocumentViewModel
     private StartupPageKind _startupPage;
 
     public SystemSettingsViewModel(DocumentNavigationRequest request)
-        : base(PageKey, GetTitle(), request.ResolveRegion(DockDocumentRegion.Center), isSingleton: true)
+        : base(PageKey, GetTitle(), request.ResolveRegion(DockDocumentRegion.Center))
     {
         // Both settings are read once at construction; later changes made outside this page are
         // not picked up until it is recreated.
