@@ -132,6 +132,7 @@ public sealed class AlarmMonitorBackgroundService : PollingBackgroundService, ID
     private void Publish(IDeviceSession session, AlarmMonitorSnapshot previous, AlarmMonitorSnapshot current)
     {
         _snapshots[session.SessionId] = current;
+        SnapshotChanged?.Invoke(this, new AlarmMonitorSnapshotChangedEventArgs(current));
         if (current.HasAlarm && (!previous.HasAlarm || previous.FaultCode != current.FaultCode))
         {
             FaultHistoryRecorder?.RecordOnlineFault(
@@ -145,7 +146,5 @@ public sealed class AlarmMonitorBackgroundService : PollingBackgroundService, ID
         {
             FaultHistoryRecorder?.MarkFaultCleared(session);
         }
-
-        SnapshotChanged?.Invoke(this, new AlarmMonitorSnapshotChangedEventArgs(current));
     }
 }
