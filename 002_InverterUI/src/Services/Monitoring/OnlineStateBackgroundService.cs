@@ -11,10 +11,12 @@ namespace Inverter.UI.Services.Monitoring;
 public sealed class OnlineStateBackgroundService : PollingBackgroundService, IDisposable
 {
     /// <summary>
-    /// The gap SelfLearningViewModel leaves before the first background probe after its own reads
-    /// (OnlineProbeResumeDelay); the probe's own timeout sits in each connection.
+    /// The interval at which SelfLearningViewModel checks that the drive reads again
+    /// (MonitoringResumeCheckInterval); the probe's own timeout sits in each connection. It is
+    /// shorter than the 800 ms the other monitors rest between reads, so a round always meets a
+    /// free channel even while their reads of a silent drive keep it busy.
     /// </summary>
-    private static readonly TimeSpan ProbeInterval = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan ProbeInterval = TimeSpan.FromMilliseconds(500);
 
     private IDeviceSessionManager? _sessionManager;
 
