@@ -34,9 +34,9 @@ namespace Inverter.UI.View.OscillogramConfig
 
         private static int GetEffectiveSamplingBaudRate(IDeviceSession session, DeviceProtocolKind protocol)
         {
-            // Standard Modbus always samples at the fixed concurrent rate; other protocols keep
+            // Modbus RTU always samples at the fixed concurrent rate; other protocols keep
             // the session's current serial baud rate.
-            return protocol == DeviceProtocolKind.StandardModbus
+            return protocol == DeviceProtocolKind.ModbusRtu
                 ? RequiredConcurrentSamplingBaudRate
                 : session.Profile.SerialPort.BaudRate;
         }
@@ -49,7 +49,7 @@ namespace Inverter.UI.View.OscillogramConfig
             // Several channels can share one session, so sessions are de-duplicated by id and each
             // profile is updated at most once.
             foreach (IDeviceSession session in configuredChannels
-                .Select(channel => FindSessionForSelection(viewModel, channel.SessionId) ?? channel.Session)
+                .Select(channel => FindSessionForSelection(viewModel, channel.SessionId) ?? viewModel.FindSessionByDeviceName(channel.DeviceName))
                 .Where(session => session is not null)
                 .Cast<IDeviceSession>()
                 .DistinctBy(session => session.SessionId)
@@ -159,7 +159,7 @@ namespace Inverter.UI.View.OscillogramConfig
         private static bool IsSupportedOscilloscopeSession(Inverter.Core.Sessions.IDeviceSession session)
         {
             // A session counts as supported if either its live protocol or its configured protocol
-            // is one of the Modbus kinds.
+            // is one the page samples: Modbus RTU or the legacy inverter protocol.
             return IsSupportedOscilloscopeProtocol(session.Profile.Protocol) ||
                    IsSupportedOscilloscopeProtocol(session.ConfiguredProfile.Protocol);
         }
@@ -167,8 +167,8 @@ namespace Inverter.UI.View.OscillogramConfig
         private static bool IsSupportedOscilloscopeProtocol(
             Inverter.Core.Connections.DeviceProtocolKind protocol)
         {
-            return protocol == Inverter.Core.Connections.DeviceProtocolKind.StandardModbus ||
-                   protocol == Inverter.Core.Connections.DeviceProtocolKind.InverterModbus;
+            return protocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu ||
+                   protocol == Inverter.Core.Connections.DeviceProtocolKind.LegacyInverter;
         }
 
         private void ApplySamplingPolicy()

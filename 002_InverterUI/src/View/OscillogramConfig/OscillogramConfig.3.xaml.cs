@@ -213,16 +213,16 @@ namespace Inverter.UI.View.OscillogramConfig
                 fileChannel.ChannelCode,
                 color,
                 fileChannel.IsSelected,
-                value: "0.0",
-                seriesResistance: "--",
-                dcVoltage: "--",
-                avgCurrent: "--",
-                avgPower: "0.0",
-                avgVoltage: "0.0",
+                currentValue: "0.0",
+                y1: "--",
+                y2: "--",
+                deltaY: "--",
+                minValue: "0.0",
+                maxValue: "0.0",
                 unit: fileChannel.Unit,
                 yMinimum: fileChannel.YMinimum,
                 yMaximum: fileChannel.YMaximum,
-                waveColor: color,
+                defaultColor: color,
                 unitCoefficient: fileChannel.UnitCoefficient == 0 ? 1d : fileChannel.UnitCoefficient,
                 bitStart: fileChannel.BitStart,
                 bitLength: fileChannel.BitLength)
@@ -371,7 +371,7 @@ namespace Inverter.UI.View.OscillogramConfig
             var minimumPointCount = Math.Max(8, (int)Math.Round(1d / GetSampleIntervalSeconds()) + 1);
             var targetCount = Math.Clamp((int)Math.Round(currentCount * scaleFactor), minimumPointCount, WaveHistoryCapacity);
             var centerIndex = _viewStartIndex + (int)Math.Round((_viewEndIndex - _viewStartIndex) * 0.5d);
-            SetViewRangeByCount(centerIndex, targetCount, rightAnchor: 0.5d);
+            SetViewRangeByCount(centerIndex, targetCount, focusRatio: 0.5d);
             if (shouldFollowSampling)
             {
                 SetLatestViewWindowSeconds(_timeWindowSeconds);

@@ -24,11 +24,6 @@ namespace Inverter.UI.View.OscillogramConfig;
 /// </summary>
 public partial class OscillogramConfig : BaseUserControl
 {
-    /// <summary>
-    /// Upper bound on how long one capture may run.
-    /// </summary>
-    private static readonly TimeSpan MaximumSamplingDuration = TimeSpan.FromMinutes(10);
-
     private sealed record YAxisRange(double Minimum, double Maximum);
 
     private sealed record YAxisDescriptor(string Key, bool IsRight, int SlotIndex, string DisplayName);
@@ -151,12 +146,4 @@ public partial class OscillogramConfig : BaseUserControl
             return true;
         }
     }
-
-    private sealed partial record OscilloscopeCurveChannelGuard(
-        int Order,
-        string ChannelKey,
-        string RawChannelKey,
-        string DeviceName,
-        string ChannelName,
-        double VerticalOffset);
 }
