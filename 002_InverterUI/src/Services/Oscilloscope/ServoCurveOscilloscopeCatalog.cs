@@ -25,7 +25,7 @@ public static class ServoCurveOscilloscopeCatalog
     {
         ArgumentNullException.ThrowIfNull(session);
 
-        // Only DtC2000 sessions can be servo sessions, whatever their identity strings say.
+        // Only Modbus RTU sessions can be servo sessions, whatever their identity strings say.
         if (session.Profile.Protocol != DeviceProtocolKind.ModbusRtu)
             return false;
 

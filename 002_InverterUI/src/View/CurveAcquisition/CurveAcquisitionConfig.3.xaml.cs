@@ -464,7 +464,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
         // Custom address-only channels are rejected under Modbus, though they pass the channel
         // filter used by the other protocols.
         if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu &&
-            configuredChannels.Any(channel => channel.ChannelCode == (int)McsParameterCode.Unavailable && channel.ParameterAddress > 0))
+            configuredChannels.Any(channel => channel.ChannelCode == 0 && channel.ParameterAddress > 0))
         {
             ShowOscilloscopePrompt("曲线采集启动失败：当前曲线采集不支持按参数地址自定义通道。");
             return;
@@ -472,13 +472,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
 
         if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu)
         {
-            // Modbus sampling forces one shared baud rate onto the channels' configuration; servo
-            // sampling uses the first session's serial baud rate.
-            _baudRateCode = ResolveBaudRateCode(RequiredConcurrentSamplingBaudRate);
-            SyncConfiguredSamplingBaudRate(viewModel, configuredChannels, RequiredConcurrentSamplingBaudRate);
-        }
-        else if (samplingProtocol == Inverter.Core.Connections.DeviceProtocolKind.Servo)
-        {
+            // Servo sampling uses the first session's serial baud rate.
             _baudRateCode = ResolveBaudRateCode(configuredSessions[0].Profile.SerialPort.BaudRate);
         }
 
@@ -550,11 +544,9 @@ public partial class CurveAcquisitionConfig : BaseUserControl
                 // otherwise parameter polling; other protocols are rejected.
                 return protocol switch
                 {
-                    Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu =>
-                        CreateLegacyOscilloscopeSampleSource(configuredSessions),
-                    Inverter.Core.Connections.DeviceProtocolKind.Servo when ShouldUseServoCurveSampling(configuredSessions) =>
+                    Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu when ShouldUseServoCurveSampling(configuredSessions) =>
                         CreateServoCurveOscilloscopeSampleSource(configuredSessions[0]),
-                    Inverter.Core.Connections.DeviceProtocolKind.Servo =>
+                    Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu =>
                         CreateModbusPollingOscilloscopeSampleSource(configuredSessions),
                     _ => throw new InvalidOperationException("当前通讯方式不支持曲线采集。")
                 };
@@ -613,7 +605,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
         // parameter key; blank rows are ignored.
         return viewModel?.Channels
             .Where(channel =>
-                channel.ChannelCode != (int)McsParameterCode.Unavailable ||
+                channel.ChannelCode != 0 ||
                 channel.ParameterAddress > 0 ||
                 !string.IsNullOrWhiteSpace(channel.ParameterKey))
             .ToList() ?? [];

@@ -51,8 +51,7 @@ namespace Inverter.UI.View.CurveAcquisition
             }
 
             var protocol = protocols[0];
-            if (protocol != Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol &&
-                protocol != Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu)
+            if (protocol != Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu)
             {
                 errorMessage = "当前通讯方式不支持曲线采集。";
                 return false;
@@ -149,12 +148,12 @@ namespace Inverter.UI.View.CurveAcquisition
         }
 
         /// <summary>
-        /// For the custom motor protocol the fixed concurrent-sampling baud rate is used, whatever
-        /// the profile says; for Modbus the profile's own rate is used.
+        /// For Modbus RTU the fixed concurrent-sampling baud rate is used, whatever the profile
+        /// says; for other protocols the profile's own rate is used.
         /// </summary>
         private static int GetEffectiveSamplingBaudRate(Inverter.Core.Sessions.IDeviceSession session, Inverter.Core.Connections.DeviceProtocolKind protocol)
         {
-            return protocol == Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol
+            return protocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu
                 ? RequiredConcurrentSamplingBaudRate
                 : session.Profile.SerialPort.BaudRate;
         }
@@ -183,6 +182,15 @@ namespace Inverter.UI.View.CurveAcquisition
                 }
             }
         }
+        /// <summary>
+        /// Looks a channel's session up by its id first and by its device name when the id finds
+        /// none.
+        /// </summary>
+        private static Inverter.Core.Sessions.IDeviceSession? ResolveOscilloscopeSession(OscillogramConfigViewModel viewModel, OscilloscopeChannelRowViewModel channel)
+        {
+            return viewModel.FindSessionById(channel.SessionId) ?? viewModel.FindSessionByDeviceName(channel.DeviceName);
+        }
+
         private static IReadOnlyList<OscilloscopeDeviceSelection> GetAvailableOscilloscopeDevices(OscillogramConfigViewModel viewModel)
         {
             var isCurveAcquisitionPage = viewModel is CurveAcquisitionConfigViewModel;
@@ -269,8 +277,7 @@ namespace Inverter.UI.View.CurveAcquisition
 
         private static bool IsSupportedOscilloscopeProtocol(Inverter.Core.Connections.DeviceProtocolKind protocol)
         {
-            return protocol == Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol ||
-                   protocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu;
+            return protocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu;
         }
 
         private void ApplySamplingPolicy()
