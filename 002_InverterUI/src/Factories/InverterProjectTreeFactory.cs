@@ -232,7 +232,7 @@ public sealed class InverterProjectTreeFactory
         };
 
         TreeNodeModel motorGroupNode = CreateMotorParameterGroupNode(debugNode, session);
-        // An empty motor group is omitted, so the debug node may have four or five children.
+        // An empty motor group is omitted, so the debug node may have five or six children.
         if (motorGroupNode.Children.Count > 0)
         {
             debugNode.Children.Add(motorGroupNode);
@@ -262,6 +262,13 @@ public sealed class InverterProjectTreeFactory
             Header = "示波器",
             Icon = "/Inverter.UI;component/Image/2.png",
             PageKey = "OscillogramConfig",
+            AllowRepeatClick = true
+        }, debugNode, session.SessionId));
+        debugNode.Children.Add(CreateNode(new ProjectTreeNodeDefinition
+        {
+            Header = "曲线采集",
+            Icon = "/Inverter.UI;component/Image/2.png",
+            PageKey = "CurveAcquisitionConfig",
             AllowRepeatClick = true
         }, debugNode, session.SessionId));
 

@@ -398,6 +398,7 @@ public partial class TopMenuViewModel : BaseViewModel
         {
             CreatePageToggleAction("Home", UiLanguageService.Instance.Translate("Ui.TopMenu.Home.FunctionCode|功能码"), "/Inverter.UI;component/Image/1.png", "ParamConfig"),
             CreatePageToggleAction("Home", UiLanguageService.Instance.Translate("Ui.TopMenu.Home.Oscilloscope|示波器"), "/Inverter.UI;component/Image/2.png", "OscillogramConfig"),
+            CreatePageToggleAction("Home", UiLanguageService.Instance.Translate("Ui.TopMenu.Home.CurveAcquisition|曲线采集"), "/Inverter.UI;component/Image/2.png", "CurveAcquisitionConfig"),
             CreatePageToggleAction("Home", UiLanguageService.Instance.Translate("Ui.TopMenu.Home.ControlPanel|控制面板"), "/Inverter.UI;component/Image/3.png", "ControlPanel", null, "CommunicationType"),
             CreatePageToggleAction("Home", UiLanguageService.Instance.Translate("Ui.TopMenu.Home.SystemSettings|系统设置"), "/Inverter.UI;component/Image/4.png", "SystemSettings")
         };
