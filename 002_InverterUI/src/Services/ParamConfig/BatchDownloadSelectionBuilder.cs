@@ -1,3 +1,4 @@
+using Inverter.Core.Devices;
 using Inverter.Core.Parameters;
 using Inverter.UI.ViewModel.ParamConfig;
 
@@ -23,6 +24,18 @@ internal static class BatchDownloadSelectionBuilder
             .Where(request => request is not null)
             .Cast<ParameterWriteRequest>()
             .ToArray();
+    }
+
+    /// <summary>
+    /// A target matches only on the same model name and firmware version (both case-insensitive)
+    /// and the same power section. The batch download and the parameter copy offer only matching
+    /// devices as targets.
+    /// </summary>
+    public static bool IsTargetDeviceMatched(DeviceIdentity sourceIdentity, DeviceIdentity targetIdentity)
+    {
+        return string.Equals(targetIdentity.ModelName, sourceIdentity.ModelName, StringComparison.OrdinalIgnoreCase)
+            && targetIdentity.PowerSection == sourceIdentity.PowerSection
+            && string.Equals(targetIdentity.FirmwareVersion, sourceIdentity.FirmwareVersion, StringComparison.OrdinalIgnoreCase);
     }
 
     private static ParameterWriteRequest? BuildWriteRequest(

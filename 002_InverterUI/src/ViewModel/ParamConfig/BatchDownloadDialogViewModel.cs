@@ -969,9 +969,7 @@ namespace Inverter.UI.ViewModel.ParamConfig
         }
 
         /// <summary>
-        /// A target matches only on the same model name and firmware version (both
-        /// case-insensitive) and the same power section. Before any source is loaded, nothing
-        /// matches.
+        /// Before any source is loaded, nothing matches.
         /// </summary>
         private bool IsTargetDeviceMatched(DeviceIdentity targetIdentity)
         {
@@ -980,9 +978,7 @@ namespace Inverter.UI.ViewModel.ParamConfig
                 return false;
             }
 
-            return string.Equals(targetIdentity.ModelName, _sourceDeviceIdentity.ModelName, StringComparison.OrdinalIgnoreCase)
-                && targetIdentity.PowerSection == _sourceDeviceIdentity.PowerSection
-                && string.Equals(targetIdentity.FirmwareVersion, _sourceDeviceIdentity.FirmwareVersion, StringComparison.OrdinalIgnoreCase);
+            return BatchDownloadSelectionBuilder.IsTargetDeviceMatched(_sourceDeviceIdentity, targetIdentity);
         }
 
         private void UpdateDeviceCompareTexts()
