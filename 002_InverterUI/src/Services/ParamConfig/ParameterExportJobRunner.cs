@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Inverter.Core.Parameters;
-using Inverter.Core.Protocols;
 using Inverter.Core.Sessions;
 using Inverter.UI.Localization;
 using Inverter.UI.ViewModel.ParamConfig;
@@ -299,7 +298,7 @@ internal static class ParameterImportSnapshotBuilder
 
         // The access and range checks only count when the text parsed. Text that fails to parse is
         // never writable.
-        var isWritable = parsedImportValue && definition.Access != ParameterAccess.None;
+        var isWritable = parsedImportValue && definition.Access != ParameterAccess.ReadOnly;
         var isWithinRange = parsedImportValue && IsWithinRange(definition, candidateValue);
         var canWrite = isWritable && isWithinRange;
         var normalizedImportValue = parsedImportValue

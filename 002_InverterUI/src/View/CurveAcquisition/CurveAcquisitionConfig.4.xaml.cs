@@ -1,12 +1,5 @@
-using Inverter.Motor.Model.D_I;
 using Inverter.UI.Base;
-using Inverter.UI.Communication;
-using Inverter.UI.Communication.Concurrency;
-using Inverter.UI.Communication.Serial;
-using Inverter.UI.Communication.Serial.Oscilloscope;
 using Inverter.UI.Services.Oscilloscope;
-using Inverter.UI.Utilities;
-using Inverter.UI.View.BaseUserControl;
 using Inverter.UI.View.Dialogs;
 using Inverter.UI.View.OscillogramConfig;
 using Inverter.UI.ViewModel.OscillogramConfig;
@@ -59,7 +52,7 @@ namespace Inverter.UI.View.CurveAcquisition
 
             var protocol = protocols[0];
             if (protocol != Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol &&
-                protocol != Inverter.Core.Connections.DeviceProtocolKind.Modbus)
+                protocol != Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu)
             {
                 errorMessage = "当前通讯方式不支持曲线采集。";
                 return false;
@@ -277,7 +270,7 @@ namespace Inverter.UI.View.CurveAcquisition
         private static bool IsSupportedOscilloscopeProtocol(Inverter.Core.Connections.DeviceProtocolKind protocol)
         {
             return protocol == Inverter.Core.Connections.DeviceProtocolKind.MotorProtocol ||
-                   protocol == Inverter.Core.Connections.DeviceProtocolKind.Modbus;
+                   protocol == Inverter.Core.Connections.DeviceProtocolKind.ModbusRtu;
         }
 
         private void ApplySamplingPolicy()

@@ -5,319 +5,14 @@ using System.IO.Compression;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Inverter.Connections;
 using Inverter.Core;
 using Inverter.Core.Connections;
-using Inverter.Core.Protocol;
-using Inverter.Protocol.Cia402;
-using Inverter.UI.ProjectManagement;
 using Inverter.UI.Services;
 
 namespace Inverter.UI.ViewModel.ControlPanel;
 
 public partial class ControlPanelViewModel : DockDocumentViewModel
 {
-    /// <summary>
-    /// 控制面板菜单与首个设备会话之间的竖向间距。
-    /// </summary>
-    public Thickness FirstDeviceCardMargin => DeviceSectionLayoutMetrics.FirstCardMargin;
-    /// <summary>
-    /// 后续设备会话之间的竖向间距。
-    /// </summary>
-    public Thickness NextDeviceCardMargin => DeviceSectionLayoutMetrics.NextCardMargin;
-    /// <summary>
-    /// 控制面板设备仿真开关的配图边距。
-    /// </summary>
-    public Thickness DeviceSimulationImageMargin => DeviceSectionLayoutMetrics.SimulationImageMargin;
-    /// <summary>
-    /// 控制面板设备仿真开关的摘要与按钮区上下边距。
-    /// </summary>
-    public Thickness DeviceSimulationBrowseButtonMargin => DeviceSectionLayoutMetrics.SimulationButtonMargin;
-    /// <summary>
-    /// 当前控制面板主菜单项。
-    /// </summary>
-    [ObservableProperty]
-    private ControlPanelSectionItemViewModel? _selectedSectionItem;
-    /// <summary>
-    /// 当前展开的二级分组定位信息。
-    /// </summary>
-    [ObservableProperty]
-    private ControlPanelSectionGroupViewModel? _selectedChildGroup;
-    /// <summary>
-    /// 当前参数集配置菜单项。
-    /// </summary>
-    [ObservableProperty]
-    private ParameterSetManagerChildGroupViewModel? _selectedParameterSetConfigurationItem;
-    /// <summary>
-    /// 当前 CAN 报文配置菜单项。
-    /// </summary>
-    [ObservableProperty]
-    private CanFrameConfigurationProjectItemViewModel? _selectedCanFrameConfigurationItem;
-    /// <summary>
-    /// 当前设备登录后的仿真模式状态。
-    /// </summary>
-    [ObservableProperty]
-    private bool _isSelectedDeviceSimulationEnabled;
-    /// <summary>
-    /// 通讯类型示意图文件名集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<string> _communicationTypeImageFileNames = [];
-    /// <summary>
-    /// 当前展示的通讯类型示意图文件名。
-    /// </summary>
-    [ObservableProperty]
-    private string _currentCommunicationTypeImageFileName = string.Empty;
-    /// <summary>
-    /// 当前通讯类型示意图轮播索引。
-    /// </summary>
-    [ObservableProperty]
-    private int _currentCommunicationTypeImageIndex;
-    /// <summary>
-    /// 当前可选设备集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<DeviceSessionOptionViewModel> _deviceOptions = [];
-    /// <summary>
-    /// 当前已选设备项。
-    /// </summary>
-    [ObservableProperty]
-    private DeviceSessionOptionViewModel? _selectedDeviceOption;
-    /// <summary>
-    /// 当前通讯方式可选项集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<NamedOption<DeviceProtocolKind>> _connectionProtocols = new()
-    {
-        new NamedOption<DeviceProtocolKind>("USB 转串口", DeviceProtocolKind.UsbSerial),
-        new NamedOption<DeviceProtocolKind>("EtherCAT", DeviceProtocolKind.EtherCat)
-    };
-    /// <summary>
-    /// 当前已选通讯方式。
-    /// </summary>
-    [ObservableProperty]
-    private NamedOption<DeviceProtocolKind> _selectedProtocol;
-    /// <summary>
-    /// 当前串口号可选项集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<string> _comPorts = [];
-    /// <summary>
-    /// 当前已选串口号。
-    /// </summary>
-    [ObservableProperty]
-    private string? _selectedComPort;
-    /// <summary>
-    /// 当前是否已经存在已选设备会话。
-    /// </summary>
-    [ObservableProperty]
-    private bool _hasSelectedDevice;
-    /// <summary>
-    /// 当前已选设备的会话标识。
-    /// </summary>
-    [ObservableProperty]
-    private string _selectedDeviceSessionId = string.Empty;
-    /// <summary>
-    /// 当前选择的设备型号。
-    /// </summary>
-    [ObservableProperty]
-    private string? _selectedDeviceModel;
-    /// <summary>
-    /// 当前选择的固件版本。
-    /// </summary>
-    [ObservableProperty]
-    private string? _selectedFirmwareVersion;
-    /// <summary>
-    /// 当前选择的波特率。
-    /// </summary>
-    [ObservableProperty]
-    private int? _selectedBaudRate;
-    /// <summary>
-    /// 当前设备从启动到登录过程中顺利读取到的设备信息。
-    /// </summary>
-    [ObservableProperty]
-    private InverterDeviceLoginInfo? _selectedDeviceLoginInfo;
-    /// <summary>
-    /// 是否允许使用串口号的刷新与双击入口。
-    /// </summary>
-    [ObservableProperty]
-    private bool _isSerialPortPickerEnabled;
-    /// <summary>
-    /// 当前页签中是否存在尚未保存的参数配置草稿。
-    /// </summary>
-    [ObservableProperty]
-    private bool _hasUnsavedParameterConfigurationDocuments;
-    /// <summary>
-    /// 当前姿态步骤索引。
-    /// </summary>
-    [ObservableProperty]
-    private int _postureStepIndex;
-    /// <summary>
-    /// 当前紧急事件步骤索引。
-    /// </summary>
-    [ObservableProperty]
-    private int _emergencyEventStepIndex;
-    /// <summary>
-    /// 当前中文提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _primaryTip = string.Empty;
-    /// <summary>
-    /// 当前英文提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _secondaryTip = string.Empty;
-    /// <summary>
-    /// 当前姿态说明文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _posturePromptText = string.Empty;
-    /// <summary>
-    /// 姿态场景当前状态提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _postureCurrentStateText = string.Empty;
-    /// <summary>
-    /// 姿态场景下一步操作提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _postureNextActionText = string.Empty;
-    /// <summary>
-    /// 当前状态文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _stateText = string.Empty;
-    /// <summary>
-    /// 姿态图片当前 `Y` 缩放比例。
-    /// </summary>
-    [ObservableProperty]
-    private double _postureImageScaleY = 1d;
-    /// <summary>
-    /// 当前紧急事件提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _emergencyEventPromptText = string.Empty;
-    /// <summary>
-    /// 紧急事件场景当前状态提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _emergencyEventCurrentStateText = string.Empty;
-    /// <summary>
-    /// 紧急事件场景下一步操作提示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _emergencyEventNextActionText = string.Empty;
-    /// <summary>
-    /// 当前紧急事件状态文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _emergencyEventStateText = string.Empty;
-    /// <summary>
-    /// 当前可选通讯参数集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<CommunicationParameterOptionViewModel> _communicationParameterOptions = [];
-    /// <summary>
-    /// 当前选中通讯参数。
-    /// </summary>
-    [ObservableProperty]
-    private CommunicationParameterOptionViewModel? _selectedCommunicationParameterOption;
-    /// <summary>
-    /// 当前通讯参数枚举或布尔值选项集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<CommunicationParameterValueOptionViewModel> _communicationParameterValueOptions = [];
-    /// <summary>
-    /// 当前选中的通讯参数枚举或布尔值选项。
-    /// </summary>
-    [ObservableProperty]
-    private CommunicationParameterValueOptionViewModel? _selectedCommunicationParameterValueOption;
-    /// <summary>
-    /// 参数设置页面当前输入框文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _communicationParameterValueText = "0";
-    /// <summary>
-    /// 当前参数说明取值范围文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _communicationParameterRangeText = string.Empty;
-    /// <summary>
-    /// 当前参数说明文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _communicationParameterDescriptionText = string.Empty;
-    /// <summary>
-    /// 当前通讯参数操作状态文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _communicationParameterStatus = string.Empty;
-    /// <summary>
-    /// 是否存在正在执行的通讯参数写入。
-    /// </summary>
-    [ObservableProperty]
-    private bool _isCommunicationParameterWriteBusy;
-    /// <summary>
-    /// 共用读写测试地址数值。
-    /// </summary>
-    [ObservableProperty]
-    private int _readWriteAddressValue;
-    /// <summary>
-    /// 共用读写测试长度数值。
-    /// </summary>
-    [ObservableProperty]
-    private int _readWriteLengthValue = 1;
-    /// <summary>
-    /// 共用读写测试地址显示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _readWriteAddressText = "0";
-    /// <summary>
-    /// 共用读写测试长度显示文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _readWriteLengthText = "1";
-    /// <summary>
-    /// 当前是否使用十六进制格式显示地址长度与数据。
-    /// </summary>
-    [ObservableProperty]
-    private bool _isReadWriteHexMode;
-    /// <summary>
-    /// 当前共用读写测试是否为写模式。
-    /// </summary>
-    [ObservableProperty]
-    private bool _isReadWriteWriteMode;
-    /// <summary>
-    /// 当前是否存在共用读写测试任务。
-    /// </summary>
-    [ObservableProperty]
-    private bool _isReadWriteBusy;
-    /// <summary>
-    /// 当前选择的目标波特率。
-    /// </summary>
-    [ObservableProperty]
-    private int _selectedReadWriteBaudRate = 115_200;
-    /// <summary>
-    /// 波特率切换页面顶部提示文案。
-    /// </summary>
-    [ObservableProperty]
-    private string _baudRateSwitchResultText = string.Empty;
-    /// <summary>
-    /// 当前共用读写测试数据输入文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _readWriteDataText = string.Empty;
-    /// <summary>
-    /// 当前共用读写测试结果文本。
-    /// </summary>
-    [ObservableProperty]
-    private string _readWriteResultText = string.Empty;
-    /// <summary>
-    /// 当前共用读写测试结果日志项集合。
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<ReadWriteResultLogItem> _readWriteResultItems = [];
-
     /// <summary>
     /// 主菜单或分组切换后，刷新各页面区域的显示状态，并同步项目树选中节点。
     /// </summary>
@@ -369,7 +64,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             // a first selection and does not close parameter documents.
             _lastSelectedDeviceSessionId = null;
             ClearSelectedDeviceInformation();
-            RefreshSelectedCommunicationParameterDisplay(force: false);
+            RefreshSelectedCommunicationParameterDisplay(preservePendingEdit: false);
             return;
         }
 
@@ -414,7 +109,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         // 设备会话首次刷新完成前保持待赋值占位；
         // 一旦会话上下文已就绪，就允许联动把设备型号、固件版本和波特率覆盖到这三个下拉框上。
         RefreshSelectedCommunicationParameterDisplay(
-            force: _isRefreshingDeviceOptions
+            preservePendingEdit: _isRefreshingDeviceOptions
                 || _hasPendingCommunicationParameterEdit
                 || _isCommunicationParameterPickerOpen);
         // Recorded last, after all refreshes, so the comparison above on the next change still
@@ -443,7 +138,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         // Picking a different parameter drops any pending edit, so the non-forced refresh below
         // may load the device's read-back value into the input box.
         _hasPendingCommunicationParameterEdit = false;
-        RefreshSelectedCommunicationParameterDisplay(force: false);
+        RefreshSelectedCommunicationParameterDisplay(preservePendingEdit: false);
     }
 
     /// <summary>
@@ -508,7 +203,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             value,
             minimum: 0,
             maximum: ushort.MaxValue,
-            fallback: ReadWriteAddressValue);
+            fallbackValue: ReadWriteAddressValue);
     }
 
     /// <summary>
@@ -524,7 +219,7 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
             value,
             minimum: 1,
             maximum: 16,
-            fallback: ReadWriteLengthValue);
+            fallbackValue: ReadWriteLengthValue);
     }
 
     /// <summary>
@@ -565,78 +260,5 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
     partial void OnIsReadWriteBusyChanged(bool value)
     {
         OnPropertyChanged(nameof(CanUseReadWriteTest));
-    }
-    /// <summary>
-    /// 递增当前地址并限制到协议允许的无符号 16 位范围。
-    /// </summary>
-    [RelayCommand]
-    private void IncreaseReadWriteAddress()
-    {
-        ReadWriteAddressValue = ClampReadWriteNumber(
-            checked(ReadWriteAddressValue + 1),
-            minimum: 0,
-            maximum: ushort.MaxValue);
-    }
-
-    /// <summary>
-    /// 递减当前地址并限制到 `0`。
-    /// 避免出现负地址。
-    /// </summary>
-    [RelayCommand]
-    private void DecreaseReadWriteAddress()
-    {
-        ReadWriteAddressValue = ClampReadWriteNumber(
-            checked(ReadWriteAddressValue - 1),
-            minimum: 0,
-            maximum: ushort.MaxValue);
-    }
-
-    /// <summary>
-    /// 递增当前长度并继续钳制到协议允许的 `1~16`。
-    /// 长度达到 `16` 后，这里必须停住，不能继续越过协议上限。
-    /// </summary>
-    [RelayCommand]
-    private void IncreaseReadWriteLength()
-    {
-        ReadWriteLengthValue = ClampReadWriteNumber(
-            checked(ReadWriteLengthValue + 1),
-            minimum: 1,
-            maximum: 16);
-    }
-
-    /// <summary>
-    /// 递减当前长度并继续钳制到 `1`。
-    /// 长度达到 `1` 后，这里必须停住，不能继续掉到协议下限之下。
-    /// </summary>
-    [RelayCommand]
-    private void DecreaseReadWriteLength()
-    {
-        ReadWriteLengthValue = ClampReadWriteNumber(
-            checked(ReadWriteLengthValue - 1),
-            minimum: 1,
-            maximum: 16);
-    }
-
-    /// <summary>
-    /// 用户手工离开地址输入框时，重新格式化地址文本。
-    /// 这样即使用户输入非法文本，界面也会立刻回退到合法的十进制 / 十六进制表示。
-    /// </summary>
-    [RelayCommand]
-    private void NormalizeReadWriteAddressText()
-    {
-        // These commands only reformat the text. The value was already clamped when the text
-        // changed, so a blur brings an invalid entry back to the last valid value in the current
-        // decimal or hex format.
-        RefreshReadWriteNumberTexts();
-    }
-
-    /// <summary>
-    /// 用户手工离开长度输入框时，重新格式化长度文本。
-    /// 这样即使用户打出 `17`、`0x11` 之类的越界值，也会立刻回退到协议允许的格式。
-    /// </summary>
-    [RelayCommand]
-    private void NormalizeReadWriteLengthText()
-    {
-        RefreshReadWriteNumberTexts();
     }
 }
