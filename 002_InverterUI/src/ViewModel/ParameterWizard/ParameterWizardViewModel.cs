@@ -81,10 +81,12 @@ public sealed partial class ParameterWizardViewModel : DockDocumentViewModel
         var session = string.IsNullOrWhiteSpace(request.SessionId)
             ? _applicationHost.Sessions.CurrentSession
             : _applicationHost.Sessions.GetSession(request.SessionId);
+        // Navigating again to the same device keeps the wizard where it is; another device starts
+        // it over at its first step.
+        var isSameSession = ReferenceEquals(session, _boundSession);
+        _isFinished &= isSameSession;
         BindSession(session);
-        // A navigation starts the wizard over at its first step for the (possibly new) device.
-        _isFinished = false;
-        RebuildSteps(session, 0);
+        RebuildSteps(session, isSameSession ? CurrentStepIndex : 0);
         if (session is { IsOnline: true })
         {
             _ = ReadWizardParametersSafelyAsync(session);
