@@ -119,6 +119,12 @@ public sealed class InverterProjectTreeFactory
         },
         new ProjectTreeNodeDefinition
         {
+            Header = "功能图",
+            Icon = "/Inverter.UI;component/Image/277.png",
+            PageKey = "ControlBlockDiagram"
+        },
+        new ProjectTreeNodeDefinition
+        {
             Header = "关注功能码",
             Icon = "/Inverter.UI;component/Image/attentionCode.png",
             PageKey = "ParamConfig",

@@ -917,7 +917,8 @@ public partial class TopMenuViewModel : BaseViewModel
             CreateAction("Tool", UiLanguageService.Instance.Translate("Ui.TopMenu.Tool.Delete|删除"), "/Inverter.UI;component/Image/23.png", OpenDeleteDeviceDialog),
             CreateAction("Tool", UiLanguageService.Instance.Translate("Ui.TopMenu.Tool.ConnectAll|连接所有"), "/Inverter.UI;component/Image/24.png", ConnectAllDevices),
             CreateAction("Tool", UiLanguageService.Instance.Translate("Ui.TopMenu.Tool.DisconnectAll|断开所有"), "/Inverter.UI;component/Image/25.png", DisconnectAllDevices),
-            CreateAction("Tool", UiLanguageService.Instance.Translate("本地烧录工具"), "/Inverter.UI;component/Image/LocalBurning.png", OpenLocalBurnTool)
+            CreateAction("Tool", UiLanguageService.Instance.Translate("本地烧录工具"), "/Inverter.UI;component/Image/LocalBurning.png", OpenLocalBurnTool),
+            CreateAction("Tool", UiLanguageService.Instance.Translate("Ui.TopMenu.Tool.CommunicationLog|通讯日志"), "/Inverter.UI;component/Image/debug.png", ShowCommunicationLogWindow)
         };
     }
 
@@ -1063,6 +1064,14 @@ public partial class TopMenuViewModel : BaseViewModel
         };
 
         dialog.ShowDialog();
+    }
+
+    /// <summary>
+    /// Modeless, so the log can be watched while the drive is worked with.
+    /// </summary>
+    private static void ShowCommunicationLogWindow()
+    {
+        new View.Diagnostics.CommunicationLogWindow { Owner = Application.Current?.MainWindow }.Show();
     }
 
     private ToolbarActionViewModel CreateLanguageDropDownAction()

@@ -78,6 +78,7 @@ namespace Inverter.UI.View.Diagnostics
         private void RefreshButton_Click(object sender, RoutedEventArgs e)
         {
             _isShowingUntranslatedTexts = false;
+            UpdateLogChangeSubscription();
             RefreshLog();
         }
 
@@ -134,6 +135,8 @@ namespace Inverter.UI.View.Diagnostics
             {
                 ShowUntranslatedTexts();
             }
+
+            UpdateLogChangeSubscription();
         }
 
         private void CommunicationLogWindow_Deactivated(object sender, EventArgs e)
@@ -222,10 +225,17 @@ namespace Inverter.UI.View.Diagnostics
             }
         }
 
+        /// <summary>
+        /// Live lines are taken only while the window is active, visible and showing the log.
+        /// </summary>
         private void UpdateLogChangeSubscription()
         {
             UnsubscribeLogChanged();
             _refreshTimer.Stop();
+            if (IsActive && IsVisible && !_isShowingUntranslatedTexts)
+            {
+                SubscribeLogChanged();
+            }
         }
 
         private void SubscribeLogChanged()
