@@ -1,3 +1,5 @@
+using DriveSimulator;
+using Inverter.Core.Connections;
 using Inverter.Project.Host;
 using Inverter.UI.Services.RunControl;
 
@@ -19,5 +21,28 @@ public sealed class RunControlTests
 
         Assert.False(result.Success);
         Assert.Equal("Drive 当前未在线，不能下发运行控制命令。", result.Message);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task RunAndStop_WriteTheCommandWordOfTheDrive()
+    {
+        using var pty = new SimulatedDriveOnPty(DeviceProtocolKind.LegacyInverter, new DriveIdentity(10320, 8, 7, 3750));
+        var host = InverterApplicationHost.CreateDefault();
+        var session = host.Sessions.CreateSession(
+            "Drive",
+            ConnectionProfile.CreateLegacyInverterSerial("Drive", pty.HostPort),
+            host.CatalogFactory.CreateDefaultCatalog());
+        await session.ConnectAsync();
+        Assert.True(session.IsOnline, session.LastConnectionMessage);
+        using var runControl = new RunControlCoordinatorService();
+
+        var run = await runControl.ReverseRunAsync(session);
+        Assert.True(run.Success, run.Message);
+        Assert.Equal(2, pty.Drive[0x1100]);
+
+        var stop = await runControl.DecelerationStopAsync(session);
+        Assert.True(stop.Success, stop.Message);
+        Assert.Equal(5, pty.Drive[0x1100]);
+        await session.DisconnectAsync();
     }
 }
