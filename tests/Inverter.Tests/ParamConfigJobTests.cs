@@ -43,6 +43,30 @@ public sealed class ParamConfigJobTests
     }
 
     [Fact]
+    public async Task Import_OffersNeitherAValueOutOfRangeNorOneThatDoesNotParse()
+    {
+        var host = InverterApplicationHost.CreateDefault();
+        var target = await CreateDriveAsync(host, "Target");
+        var filePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.csv");
+        File.WriteAllText(filePath, "参数,当前值\nP0-07,151\nP0-10,abc\nP0-13,6000\n", Encoding.UTF8);
+        try
+        {
+            var import = new ParamImportDialogViewModel("Target", "file.csv", ParameterImportSnapshotBuilder.Build(target, filePath), _ => { });
+            import.SelectDifferentParameters = true;
+
+            var parameters = import.Groups.SelectMany(group => group.Parameters).ToDictionary(parameter => parameter.Key);
+            Assert.Equal((false, false, true), (parameters["P0-07"].CanImport, parameters["P0-10"].CanImport, parameters["P0-13"].CanImport));
+            Assert.Equal(
+                [new ParamImportSelection("P0-13", 6000)],
+                import.Groups.SelectMany(group => group.GetSelectedParameters()));
+        }
+        finally
+        {
+            File.Delete(filePath);
+        }
+    }
+
+    [Fact]
     public async Task CompareOfADevice_WithItsExportedFile_ReportsOnlyTheParameterChangedSince()
     {
         var host = InverterApplicationHost.CreateDefault();
