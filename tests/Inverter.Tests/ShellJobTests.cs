@@ -6,6 +6,7 @@ using Inverter.UI.Services.RunControl;
 using Inverter.UI.ViewModel;
 using Inverter.UI.ViewModel.ControlBlockDiagram;
 using Inverter.UI.ViewModel.FaultRecord;
+using Inverter.UI.ViewModel.ParameterWizard;
 using Inverter.UI.ViewModel.RecipeExport;
 using Inverter.UI.ViewModel.SelfLearning;
 using Inverter.UI.ViewModel.StatusParam;
@@ -39,6 +40,7 @@ public sealed class ShellJobTests
         [
             ("ControlBlockDiagram", typeof(ControlBlockDiagramViewModel), true),
             ("SelfLearning", typeof(SelfLearningViewModel), true),
+            ("ParameterWizard", typeof(ParameterWizardViewModel), true),
             ("MultiRecipeExport", typeof(MultiRecipeExportViewModel), false),
             ("MultiRecipeDownload", typeof(MultiRecipeDownloadViewModel), false),
             ("FaultRecord", typeof(FaultRecordViewModel), false),
