@@ -16,8 +16,9 @@ namespace Inverter.Tests;
 
 /// <summary>
 /// The pages that the project tree and the top menu open, through the registry that
-/// MainWindowViewModel builds. Pages whose construction creates WPF objects (the parameter page,
-/// the control panel, the oscilloscope and curve acquisition) are followed by reading.
+/// MainWindowViewModel builds. What creates WPF objects is followed by reading: the pages of the
+/// parameters, the control panel, the oscilloscope and curve acquisition, and the project tree
+/// (each TreeNodeModel holds a FontWeight).
 /// </summary>
 public sealed class ShellJobTests
 {
