@@ -24,19 +24,16 @@ public sealed class UiLanguageTests
         // The choice is saved under the user's local application data, which on Linux follows
         // XDG_DATA_HOME: a folder of the test's own keeps the user's settings untouched.
         var previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        var dataHome = Path.Combine(Path.GetTempPath(), $"ui-language-{Guid.NewGuid():N}");
+        // The folder must exist: GetFolderPath gives an empty path for a missing one.
+        var dataHome = Directory.CreateTempSubdirectory("ui-language-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         var settingsPage = new SystemSettingsViewModel(new DocumentNavigationRequest(SystemSettingsViewModel.PageKey));
         try
         {
             languageService.SetLanguage(UiLanguage.Chinese);
-            var settingsFile = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "PELTARO",
-                "VFD DriveShop",
-                "settings.ini");
 
             languageService.SetLanguage(UiLanguage.English);
+            var settingsFile = Assert.Single(Directory.GetFiles(dataHome, "settings.ini", SearchOption.AllDirectories));
 
             Assert.Equal("System Settings", settingsPage.Title);
             Assert.Equal("Function Code", languageService.Translate("Ui.TopMenu.Home.FunctionCode|功能码"));
