@@ -14,6 +14,7 @@ using Inverter.UI.Localization;
 using Inverter.UI.Navigation;
 using Inverter.UI.Services.Monitoring;
 using Inverter.UI.Services.RunControl;
+using Inverter.UI.ViewModel.SelfLearning;
 
 namespace Inverter.UI.ViewModel.ParameterWizard;
 
@@ -232,7 +233,8 @@ public sealed partial class ParameterWizardViewModel : DockDocumentViewModel
             return false;
         }
 
-        if (!TryResolveFieldWriteValue(field, out var targetValue, out var normalizedValueText, out var validationError))
+        // The checks and messages of the self-learning page: options, empty, parse, sign, range.
+        if (!SelfLearningViewModel.TryResolveFieldWriteValue(field, out var targetValue, out var normalizedValueText, out var validationError))
         {
             StatusMessage = validationError;
             RefreshField(field, session);
@@ -288,70 +290,6 @@ public sealed partial class ParameterWizardViewModel : DockDocumentViewModel
         {
             _isApplyingFieldValue = false;
         }
-    }
-
-    /// <summary>
-    /// The checks of the self-learning page, in its order: options, empty, parse, sign, minimum,
-    /// maximum, all on the raw value.
-    /// </summary>
-    private static bool TryResolveFieldWriteValue(
-        ParameterWizardFieldViewModel field,
-        out long targetValue,
-        out string normalizedValueText,
-        out string errorMessage)
-    {
-        targetValue = 0;
-        normalizedValueText = field.CommittedValueText;
-        errorMessage = string.Empty;
-        var definition = field.Definition!;
-        if (field.HasOptions)
-        {
-            if (field.SelectedOption is null)
-            {
-                errorMessage = $"{field.DisplayName} 还未选择有效选项。";
-                return false;
-            }
-
-            targetValue = field.SelectedOption.Value;
-            normalizedValueText = ParameterValueTextHelper.FormatRawValue(definition, targetValue);
-            return true;
-        }
-
-        var valueText = field.ValueText?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(valueText))
-        {
-            errorMessage = $"{field.DisplayName} 不能为空。";
-            return false;
-        }
-
-        if (!ParameterLocalizationService.Instance.TryParseDisplayValue(definition, valueText, out targetValue))
-        {
-            errorMessage = field.IsHex
-                ? $"{field.DisplayName} 输入格式无效，请输入十六进制整数。"
-                : $"{field.DisplayName} 输入格式无效，请输入整数。";
-            return false;
-        }
-
-        if (definition.IsUnsigned && targetValue < 0)
-        {
-            errorMessage = $"{field.DisplayName} 不允许输入负数。";
-            return false;
-        }
-
-        if (definition.MinimumValue is { } minimum && targetValue < minimum)
-        {
-            errorMessage = $"{field.DisplayName} 超出范围，最小值为 {ParameterValueTextHelper.FormatRawValue(definition, minimum)}。";
-            return false;
-        }
-
-        if (definition.MaximumValue is { } maximum && targetValue > maximum)
-        {
-            errorMessage = $"{field.DisplayName} 超出范围，最大值为 {ParameterValueTextHelper.FormatRawValue(definition, maximum)}。";
-            return false;
-        }
-
-        normalizedValueText = ParameterValueTextHelper.FormatRawValue(definition, targetValue);
-        return true;
     }
 
     /// <summary>
@@ -433,7 +371,7 @@ public sealed partial class ParameterWizardViewModel : DockDocumentViewModel
             localization.GetDisplayName(definition, definition is null ? label : null),
             definition is null ? string.Empty : localization.GetDisplayValue(definition, definition.DefaultValue),
             localization.GetUnit(definition),
-            ResolveRangeText(definition),
+            SelfLearningViewModel.ResolveRangeText(definition),
             definition is null ? $"当前所选固件未提供 {key}，本参数不可用。" : string.Empty,
             definition?.IsHex == true,
             false,
@@ -462,13 +400,6 @@ public sealed partial class ParameterWizardViewModel : DockDocumentViewModel
             ParameterWizardFieldControlKind.ActionButton,
             label,
             actionValue);
-    }
-
-    private static string ResolveRangeText(ParameterDefinition? definition)
-    {
-        return definition?.MinimumValue is { } minimum && definition.MaximumValue is { } maximum
-            ? $"{ParameterValueTextHelper.FormatRawValue(definition, minimum)}~{ParameterValueTextHelper.FormatRawValue(definition, maximum)}"
-            : string.Empty;
     }
 
     private void RefreshFields(IDeviceSession? session)

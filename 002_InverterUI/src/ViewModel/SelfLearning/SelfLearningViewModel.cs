@@ -1125,7 +1125,7 @@ public sealed partial class SelfLearningViewModel : DockDocumentViewModel
         return EnumerateFields().FirstOrDefault(field => string.Equals(field.Key, key, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool TryResolveFieldWriteValue(
+    internal static bool TryResolveFieldWriteValue(
         ParameterWizardFieldViewModel field,
         out long targetValue,
         out string normalizedValueText,
@@ -1413,7 +1413,7 @@ public sealed partial class SelfLearningViewModel : DockDocumentViewModel
         return string.Empty;
     }
 
-    private static string ResolveRangeText(ParameterDefinition? definition)
+    internal static string ResolveRangeText(ParameterDefinition? definition)
     {
         if (definition?.MinimumValue is { } minimum && definition.MaximumValue is { } maximum)
         {
