@@ -29,6 +29,7 @@ public sealed class BackgroundMonitoringTests
         Assert.Equal("U0-33", raised.FunctionCode);
         Assert.NotNull(raised.AlarmRaisedAt);
         Assert.Equal("Err05", AlarmMonitorBackgroundService.ResolveAlarmCode(raised.FaultCode));
+        Assert.Equal("Deceleration Overvoltage", raised.FaultText);
         Assert.Contains(raised, changes);
 
         await drive.WriteAsync("U0-33", 0);

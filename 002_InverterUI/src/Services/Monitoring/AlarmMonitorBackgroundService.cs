@@ -112,7 +112,8 @@ public sealed class AlarmMonitorBackgroundService : PollingBackgroundService, ID
             return previous with { IsOnline = true };
         }
 
-        var faultText = definition.Options?.FirstOrDefault(option => option.Value == faultCode)?.Label ?? string.Empty;
+        var faultText = definition.Options?.FirstOrDefault(option => option.Value == faultCode)?.Label
+            ?? (FaultCodeCatalog.TryGet(faultCode, out var fault) ? fault.Name : string.Empty);
         return new AlarmMonitorSnapshot(session.SessionId, true, true, faultCode, faultText, DateTime.Now, definition.Key);
     }
 
