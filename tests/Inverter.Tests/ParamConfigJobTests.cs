@@ -48,7 +48,8 @@ public sealed class ParamConfigJobTests
         var host = InverterApplicationHost.CreateDefault();
         var target = await CreateDriveAsync(host, "Target");
         var filePath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.csv");
-        File.WriteAllText(filePath, "参数,当前值\nP0-07,151\nP0-10,abc\nP0-13,6000\n", Encoding.UTF8);
+        // The headers that an export made with the English interface writes.
+        File.WriteAllText(filePath, "Parameter,Current Value\nP0-07,151\nP0-10,abc\nP0-13,6000\n", Encoding.UTF8);
         try
         {
             var import = new ParamImportDialogViewModel("Target", "file.csv", ParameterImportSnapshotBuilder.Build(target, filePath), _ => { });

@@ -155,8 +155,8 @@ internal static class BatchDownloadSnapshotBuilder
         // language can be read.
         return ParameterCsvHelper.ReadEntries(
             filePath,
-            ["参数", "Key"],
-            ["导入值", "当前值", "ImportValue", "CurrentValue"]);
+            ["参数", "Key", "Parameter"],
+            ["导入值", "当前值", "ImportValue", "CurrentValue", "Current Value"]);
     }
 
     private static string FormatParameterValue(ParameterDefinition definition, long value)

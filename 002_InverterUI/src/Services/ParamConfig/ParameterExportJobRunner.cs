@@ -280,8 +280,8 @@ internal static class ParameterImportSnapshotBuilder
     {
         return ParameterCsvHelper.ReadEntries(
             filePath,
-            ["参数", "Key"],
-            ["导入值", "当前值", "ImportValue", "CurrentValue"]);
+            ["参数", "Key", "Parameter"],
+            ["导入值", "当前值", "ImportValue", "CurrentValue", "Current Value"]);
     }
 
     private static ParamImportParameterSnapshot BuildParameterSnapshot(

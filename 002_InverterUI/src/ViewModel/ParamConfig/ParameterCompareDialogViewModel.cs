@@ -414,7 +414,7 @@ namespace Inverter.UI.ViewModel.ParamConfig
         {
             // The first array lists the accepted headers for the key column and the second lists
             // the accepted headers for the value column.
-            return ParameterCsvHelper.ReadEntries(filePath, ["参数", "功能码", "Key"], ["当前值", "导入值", "值", "CurrentValue", "Value"]);
+            return ParameterCsvHelper.ReadEntries(filePath, ["参数", "功能码", "Key", "Parameter"], ["当前值", "导入值", "值", "CurrentValue", "Value", "Current Value"]);
         }
 
         private void RebuildCompareRows(ParameterCompareSourceData leftSource, ParameterCompareSourceData rightSource)
