@@ -34,9 +34,9 @@ namespace Inverter.UI.View.OscillogramConfig
 
         private static int GetEffectiveSamplingBaudRate(IDeviceSession session, DeviceProtocolKind protocol)
         {
-            // Modbus RTU always samples at the fixed concurrent rate; other protocols keep
+            // The legacy protocol always samples at the fixed concurrent rate; other protocols keep
             // the session's current serial baud rate.
-            return protocol == DeviceProtocolKind.ModbusRtu
+            return protocol == DeviceProtocolKind.LegacyInverter
                 ? RequiredConcurrentSamplingBaudRate
                 : session.Profile.SerialPort.BaudRate;
         }

@@ -585,6 +585,11 @@ public partial class OscillogramConfig : BaseUserControl
 
     private void ToggleNegationButton_Click(object sender, RoutedEventArgs e)
     {
+        // Each flip raises the row's property change, which redraws and saves the snapshot.
+        foreach (var row in ChannelGrid.SelectedItems.Cast<OscilloscopeChannelRowViewModel>().ToList())
+        {
+            row.IsInverted = !row.IsInverted;
+        }
     }
 
     private void RestoreChannelsButton_Click(object sender, RoutedEventArgs e)
