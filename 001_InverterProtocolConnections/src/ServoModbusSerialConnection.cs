@@ -289,6 +289,7 @@ public sealed class ServoModbusSerialConnection : SerialPortDeviceConnectionBase
         List<ParameterValue> results,
         CancellationToken cancellationToken)
     {
+        int resultCountBeforeBlock = results.Count;
         try
         {
             AppendReadBlockValues(block, station, results, cancellationToken);
@@ -300,6 +301,7 @@ public sealed class ServoModbusSerialConnection : SerialPortDeviceConnectionBase
         }
         catch
         {
+            results.RemoveRange(resultCountBeforeBlock, results.Count - resultCountBeforeBlock);
             return false;
         }
     }
@@ -524,11 +526,23 @@ public sealed class ServoModbusSerialConnection : SerialPortDeviceConnectionBase
         int rangeStartAddress = definitions.Min(definition => definition.Address);
         int rangeEndAddress = definitions.Max(definition => definition.Address + Math.Max(definition.WordLength, 1));
         int chunkStartAddress = rangeStartAddress;
-        // The whole min..max range is read in fixed chunks, including registers no definition
-        // covers. Each chunk's size limit is checked again from that chunk's own start address.
+        // The whole min..max range is read in chunks, including registers no definition covers.
+        // A chunk ends before any definition it would cut. Each chunk's size limit is checked
+        // again from that chunk's own start address.
         while (chunkStartAddress < rangeEndAddress)
         {
             int chunkEndAddress = Math.Min(chunkStartAddress + ResolveMaxWordCountForAddress(chunkStartAddress), rangeEndAddress);
+            int crossingAddress;
+            while ((crossingAddress = definitions
+                .Where(definition => definition.Address > chunkStartAddress
+                    && definition.Address < chunkEndAddress
+                    && definition.Address + Math.Max(definition.WordLength, 1) > chunkEndAddress)
+                .Select(definition => (int)definition.Address)
+                .DefaultIfEmpty(0)
+                .Min()) > 0)
+            {
+                chunkEndAddress = crossingAddress;
+            }
             ParameterDefinition[] chunkDefinitions = definitions
                 .Where(definition =>
                 {
