@@ -159,6 +159,8 @@ internal static class UiAutomaticLocalization
             {
                 ApplyStringProperty(column, DataGridColumn.HeaderProperty);
             }
+
+            RemoveMonitoringOnOwnerUnloaded(dataGrid, new List<DependencyObject>(dataGrid.Columns), DataGridColumn.HeaderProperty);
         }
 
         if (target is ListView listView && listView.View is GridView gridView)
@@ -167,6 +169,8 @@ internal static class UiAutomaticLocalization
             {
                 ApplyStringProperty(column, GridViewColumn.HeaderProperty);
             }
+
+            RemoveMonitoringOnOwnerUnloaded(listView, new List<DependencyObject>(gridView.Columns), GridViewColumn.HeaderProperty);
         }
     }
 
@@ -285,6 +289,25 @@ internal static class UiAutomaticLocalization
             };
             contentElement.Unloaded += contentUnloaded;
         }
+    }
+
+    private static void RemoveMonitoringOnOwnerUnloaded(FrameworkElement owner, List<DependencyObject> items, DependencyProperty property)
+    {
+        RoutedEventHandler? ownerUnloaded = null;
+        ownerUnloaded = (_, _) =>
+        {
+            foreach (DependencyObject item in items)
+            {
+                if (TranslationStates.TryGetValue(item, out Dictionary<DependencyProperty, PropertyTranslationState>? states)
+                    && states.TryGetValue(property, out PropertyTranslationState? itemState))
+                {
+                    RemoveValueChangeMonitoring(item, itemState);
+                }
+            }
+
+            owner.Unloaded -= ownerUnloaded;
+        };
+        owner.Unloaded += ownerUnloaded;
     }
 
     private static void RemoveValueChangeMonitoring(DependencyObject target, PropertyTranslationState state)
