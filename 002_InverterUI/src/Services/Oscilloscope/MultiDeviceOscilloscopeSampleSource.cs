@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
 using Inverter.Core.Sessions;
 
 namespace Inverter.UI.Services.Oscilloscope;
@@ -20,6 +21,7 @@ public sealed class MultiDeviceOscilloscopeSampleSource : IOscilloscopeSampleSou
     /// batch.
     /// </summary>
     private readonly SemaphoreSlim _readySignal = new(0);
+    private Exception? _loopFailure;
 
     /// <summary>
     /// 初始化多设备示波器采样源。
@@ -88,6 +90,11 @@ public sealed class MultiDeviceOscilloscopeSampleSource : IOscilloscopeSampleSou
                 return batch;
             }
 
+            if (Volatile.Read(ref _loopFailure) is { } failure)
+            {
+                ExceptionDispatchInfo.Capture(failure).Throw();
+            }
+
             // A permit can be left over after another reader has taken the batch; the loop then
             // checks the queue again instead of returning nothing.
             await _readySignal.WaitAsync(cancellationToken);
@@ -111,13 +118,18 @@ public sealed class MultiDeviceOscilloscopeSampleSource : IOscilloscopeSampleSou
             .Where(task => task is not null)
             .Cast<Task>()
             .ToArray();
+        ExceptionDispatchInfo? readFailure = null;
         if (readTasks.Length > 0)
         {
             try
             {
                 // A read loop that failed with any exception other than cancellation is rethrown
-                // here and skips the per-source stop below.
+                // after the per-source stop below.
                 await Task.WhenAll(readTasks);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                readFailure = ExceptionDispatchInfo.Capture(ex);
             }
             catch (OperationCanceledException)
             {
@@ -134,21 +146,32 @@ public sealed class MultiDeviceOscilloscopeSampleSource : IOscilloscopeSampleSou
         }
 
         _started = false;
+        Volatile.Write(ref _loopFailure, null);
+        readFailure?.Throw();
     }
 
     private async Task ReadLoopAsync(DeviceSourceContext context, CancellationToken cancellationToken)
     {
-        while (!cancellationToken.IsCancellationRequested)
+        try
         {
-            var batch = await context.Source.ReadAsync(cancellationToken);
-            // Empty batches are dropped so a waiting ReadAsync is only woken for real data.
-            if (batch.Channels.Count == 0)
+            while (!cancellationToken.IsCancellationRequested)
             {
-                continue;
-            }
+                var batch = await context.Source.ReadAsync(cancellationToken);
+                // Empty batches are dropped so a waiting ReadAsync is only woken for real data.
+                if (batch.Channels.Count == 0)
+                {
+                    continue;
+                }
 
-            _readyBatches.Enqueue(batch);
+                _readyBatches.Enqueue(batch);
+                _readySignal.Release();
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Interlocked.CompareExchange(ref _loopFailure, ex, null);
             _readySignal.Release();
+            throw;
         }
     }
 
