@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
 using Inverter.Core.Sessions;
 
 namespace Inverter.UI.Services.Oscilloscope;
@@ -12,6 +13,7 @@ public sealed class MultiDeviceParameterPollingOscilloscopeSampleSource : IOscil
     private bool _started;
     private readonly ConcurrentQueue<OscilloscopeSampleBatch> _readyBatches = new();
     private readonly SemaphoreSlim _readySignal = new(0);
+    private Exception? _loopFailure;
 
     /// <summary>
     /// 初始化多设备参数轮询采样源。
@@ -82,6 +84,11 @@ public sealed class MultiDeviceParameterPollingOscilloscopeSampleSource : IOscil
                 return batch;
             }
 
+            if (Volatile.Read(ref _loopFailure) is { } failure)
+            {
+                ExceptionDispatchInfo.Capture(failure).Throw();
+            }
+
             // A permit can outlast its batch when several readers race, so the queue is checked
             // again after each wake.
             await _readySignal.WaitAsync(cancellationToken);
@@ -105,17 +112,22 @@ public sealed class MultiDeviceParameterPollingOscilloscopeSampleSource : IOscil
             .Where(task => task is not null)
             .Cast<Task>()
             .ToArray();
+        Exception? loopFailure = null;
         if (readTasks.Length > 0)
         {
             try
             {
-                // Only cancellation is absorbed; any other failure of a loop is rethrown and the
-                // per-source stop below is skipped.
+                // Only cancellation is absorbed; any other failure of a loop is rethrown after the
+                // per-source stop below.
                 await Task.WhenAll(readTasks);
             }
             catch (OperationCanceledException)
             {
                 // 主动停止会取消各条聚合读取循环。
+            }
+            catch (Exception ex)
+            {
+                loopFailure = ex;
             }
         }
 
@@ -128,21 +140,35 @@ public sealed class MultiDeviceParameterPollingOscilloscopeSampleSource : IOscil
         }
 
         _started = false;
+        Volatile.Write(ref _loopFailure, null);
+        if (loopFailure is not null)
+        {
+            ExceptionDispatchInfo.Capture(loopFailure).Throw();
+        }
     }
 
     private async Task ReadLoopAsync(DeviceSourceContext context, CancellationToken cancellationToken)
     {
-        while (!cancellationToken.IsCancellationRequested)
+        try
         {
-            var batch = await context.Source.ReadAsync(cancellationToken);
-            // Empty batches are dropped so waiting readers wake only for data.
-            if (batch.Channels.Count == 0)
+            while (!cancellationToken.IsCancellationRequested)
             {
-                continue;
-            }
+                var batch = await context.Source.ReadAsync(cancellationToken);
+                // Empty batches are dropped so waiting readers wake only for data.
+                if (batch.Channels.Count == 0)
+                {
+                    continue;
+                }
 
-            _readyBatches.Enqueue(batch);
+                _readyBatches.Enqueue(batch);
+                _readySignal.Release();
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Interlocked.CompareExchange(ref _loopFailure, ex, null);
             _readySignal.Release();
+            throw;
         }
     }
 
