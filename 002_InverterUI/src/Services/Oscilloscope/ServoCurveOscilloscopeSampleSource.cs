@@ -142,6 +142,13 @@ public sealed class ServoCurveOscilloscopeSampleSource : IOscilloscopeSampleSour
             }
 
             var currentIndex = await ReadSingleRegisterAsync(_connectionLease.Connection, SampleIndexAddress, cancellationToken);
+            if (currentIndex < 0)
+            {
+                return new OscilloscopeSampleBatch(
+                    DateTime.Now,
+                    Array.Empty<OscilloscopeChannelSamples>(),
+                    _configuration.SessionId);
+            }
             // On the first read the previous index is 0, so a device index beyond the ring
             // capacity is treated as 0 rather than as a backlog of old samples.
             if (_lastIndex == 0 && currentIndex > _sampleCapacity - 1)
@@ -383,8 +390,8 @@ public sealed class ServoCurveOscilloscopeSampleSource : IOscilloscopeSampleSour
 
         var results = await connection.ReadAsync(new[] { definition }, cancellationToken);
         var value = results.FirstOrDefault();
-        // A failed or missing read counts as index 0.
-        return value is null || !value.IsSuccess ? 0 : (int)value.Value;
+        // A failed or missing read yields -1, so the caller keeps its previous index.
+        return value is null || !value.IsSuccess ? -1 : (int)value.Value;
     }
 
     private static async Task<IReadOnlyList<short>> ReadCircularWordsAsync(
