@@ -197,11 +197,12 @@ public sealed class SessionBusVoltageSampleSource : IOscilloscopeSampleSource, I
 
         // The partial match runs in both directions, so a short display name on either side can
         // match a longer one.
-        var byName = definitionList.FirstOrDefault(definition =>
+        var byName = string.IsNullOrWhiteSpace(channelName) ? null : (definitionList.FirstOrDefault(definition =>
                          string.Equals(definition.DisplayName.Trim(), channelName, StringComparison.OrdinalIgnoreCase)) ??
                      definitionList.FirstOrDefault(definition =>
-                         definition.DisplayName.Contains(channelName, StringComparison.OrdinalIgnoreCase) ||
-                         channelName.Contains(definition.DisplayName, StringComparison.OrdinalIgnoreCase));
+                         !string.IsNullOrWhiteSpace(definition.DisplayName) &&
+                         (definition.DisplayName.Contains(channelName, StringComparison.OrdinalIgnoreCase) ||
+                         channelName.Contains(definition.DisplayName, StringComparison.OrdinalIgnoreCase))));
         if (byName is not null)
         {
             return byName;
@@ -212,7 +213,7 @@ public sealed class SessionBusVoltageSampleSource : IOscilloscopeSampleSource, I
         if (channel.ParameterAddress > 0)
         {
             return new ParameterDefinition(
-                channel.ParameterKey ?? $"ADDR-0x{channel.ParameterAddress:X4}",
+                string.IsNullOrWhiteSpace(channel.ParameterKey) ? $"ADDR-0x{channel.ParameterAddress:X4}" : channel.ParameterKey,
                 channel.DisplayName,
                 "ADDR",
                 channel.ParameterAddress,
