@@ -214,7 +214,16 @@ public sealed class RunControlWriteQueueService : IDisposable
 
             // The write runs outside the lock, so new requests can be enqueued or cleared while
             // the device write is in progress.
-            var result = await ExecuteWriteWithPriorityAsync(queuedWrite.Request).ConfigureAwait(false);
+            RunControlWriteResult result;
+            try
+            {
+                result = await ExecuteWriteWithPriorityAsync(queuedWrite.Request).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                result = RunControlWriteResult.Failed($"{queuedWrite.Request.DisplayName}命令下发失败：{ex.Message}");
+            }
+
             queuedWrite.Completion.TrySetResult(result);
         }
     }
