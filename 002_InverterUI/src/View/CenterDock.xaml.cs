@@ -375,6 +375,16 @@ namespace Inverter.UI.View
                 _documentMap.Remove(documentViewModel);
             }
 
+            // Documents that the user dragged into another document pane are not children of the
+            // target pane, so they are removed here through the map.
+            foreach (var staleEntry in _documentMap.Where(entry => !documentSet.Contains(entry.Key)).ToList())
+            {
+                staleEntry.Value.PropertyChanged -= LayoutDocument_PropertyChanged;
+                staleEntry.Key.PropertyChanged -= DockDocumentViewModel_PropertyChanged;
+                (staleEntry.Value.Parent as LayoutDocumentPane)?.Children.Remove(staleEntry.Value);
+                _documentMap.Remove(staleEntry.Key);
+            }
+
             // After the removal pass every remaining child belongs to the list, so inserting at
             // each list index puts the pane in the same order as the view model's collection.
             for (int index = 0; index < documentList.Count; index++)
