@@ -68,7 +68,7 @@ namespace Inverter.UI.View.CurveAcquisition
                     .Distinct()
                     .ToList();
 
-                if (baudRates.Count != 1)
+                if (baudRates.Count > 1)
                 {
                     var detail = string.Join("、", sessions.Select(session => $"{session.DisplayName}={GetEffectiveSamplingBaudRate(session, protocol)}bps"));
                     errorMessage = $"多台驱动器一起采样时，波特率必须一致，当前 {detail}。";
@@ -234,7 +234,8 @@ namespace Inverter.UI.View.CurveAcquisition
                 // A row matches a device by session id or, failing that, by display name. Rows
                 // whose device is gone are skipped.
                 var device = devices.FirstOrDefault(item =>
-                    string.Equals(item.SessionId, row.SessionId, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(item.SessionId, row.SessionId, StringComparison.OrdinalIgnoreCase))
+                    ?? devices.FirstOrDefault(item =>
                     string.Equals(item.DeviceName, row.DeviceName, StringComparison.OrdinalIgnoreCase));
                 if (device == null)
                 {
