@@ -811,9 +811,9 @@ public partial class CurveAcquisitionConfig : BaseUserControl
     private double MapValueToCanvasY(double value)
     {
         var plotHeight = Math.Max(1, WaveCanvas.ActualHeight - PlotTop - PlotBottom);
-        // The span is at least 1, so a flat range such as 5 to 5 maps without dividing by zero;
-        // values outside the range are pinned to the plot edge.
-        var axisRange = Math.Max(1, _yMax - _yMin);
+        // A flat range such as 5 to 5 falls back to a span of 1, so it maps without dividing by
+        // zero; values outside the range are pinned to the plot edge.
+        var axisRange = _yMax > _yMin ? _yMax - _yMin : 1;
         var ratio = (_yMax - value) / axisRange;
         return PlotTop + (Math.Clamp(ratio, 0, 1) * plotHeight);
     }
