@@ -299,13 +299,18 @@ namespace Inverter.UI.View.CurveAcquisition
                 return;
             }
 
-            // Several batches may arrive between ticks; time advances by the longest channel
-            // contribution per batch, taken as the maximum over batches, not their sum.
-            int appendedMaxCount = 0;
+            // Several batches may arrive between ticks; each device's batches are summed and time
+            // advances by the largest per-device total, so two devices sampling together do not
+            // count twice.
+            var appendedByDevice = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < batches.Count; i++)
             {
-                appendedMaxCount = Math.Max(appendedMaxCount, AppendSampleBatch(batches[i]));
+                string sourceKey = batches[i].SourceKey ?? string.Empty;
+                appendedByDevice.TryGetValue(sourceKey, out int previousAppendedCount);
+                appendedByDevice[sourceKey] = previousAppendedCount + AppendSampleBatch(batches[i]);
             }
+
+            int appendedMaxCount = appendedByDevice.Values.DefaultIfEmpty(0).Max();
 
             if (appendedMaxCount > 0)
             {
