@@ -285,12 +285,11 @@ namespace Inverter.UI.View.OscillogramConfig
 
             _isXAxisAutoFollow = false;
             _isYAxisAutoRange = false;
-            // Converts a horizontal drag in pixels into a whole number of samples. The 10.0 factor
-            // treats the plot width as ten time-axis intervals. For example, with an 800 px plot,
-            // a 0.01 s interval and a 40 px drag to the right, the shift is round(-40*10/800/0.01)
-            // = -50 samples. Dragging right therefore moves the view toward earlier samples. The
-            // 1e-6 floor keeps a zero interval from dividing by zero.
-            int sampleShift = (int)Math.Round((-deltaX * 1.0 * 10.0) / plotWidth / Math.Max(1e-6, GetTimeAxisIntervalSeconds()));
+            // Converts a horizontal drag in pixels into a whole number of samples. The plot width
+            // spans visibleCount-1 sample steps. For example, with an 800 px plot, 201 visible
+            // samples and a 40 px drag to the right, the shift is round(-40*200/800)
+            // = -10 samples. Dragging right therefore moves the view toward earlier samples.
+            int sampleShift = (int)Math.Round((-deltaX * (visibleCount - 1)) / plotWidth);
             SetViewRangeByStartIndex(_panStartViewStartIndex + sampleShift, visibleCount);
             UpdateTimeSliderFromViewRange();
 
