@@ -41,7 +41,7 @@ public partial class OscillogramConfig
 
     private string FormatTimeTick(double value)
     {
-        var time = TimeSpan.FromMinutes(50) + TimeSpan.FromSeconds(41.431) + TimeSpan.FromSeconds(value);
+        var time = TimeSpan.FromSeconds(value);
         return $"{(int)time.TotalMinutes:00}:{time.Seconds:00}:{time.Milliseconds:000}";
     }
 
@@ -427,7 +427,7 @@ public partial class OscillogramConfig
             // lists every session.
             var serialSessions = sessions.Where(session => session.Profile.UsesSerialTransport).ToList();
             var baudRates = serialSessions.Select(session => GetEffectiveSamplingBaudRate(session, protocol)).Distinct().ToList();
-            if (baudRates.Count != 1)
+            if (baudRates.Count > 1)
             {
                 var summary = string.Join("、", sessions.Select(session => $"{session.DisplayName}={GetEffectiveSamplingBaudRate(session, protocol)}bps"));
                 errorMessage = F("Ui.Oscilloscope.Message.BaudRateMismatch|多台驱动器一起采样时，波特率必须一致，当前 {0}。", summary);
