@@ -46,8 +46,15 @@ public partial class ParameterCopyResultDialog : Window
         }
 
         // Writes UTF-8 with a byte order mark so spreadsheet tools read the translated headers and
-        // names correctly; a write failure is not caught here.
-        File.WriteAllText(saveFileDialog.FileName, BuildCsvContent(parameters), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        // names correctly; a write failure is reported to the user.
+        try
+        {
+            File.WriteAllText(saveFileDialog.FileName, BuildCsvContent(parameters), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            AppMessageBox.ShowInfo(ex.Message, UiLanguageService.Instance.Translate("导出CSV"), this);
+        }
     }
 
     /// <summary>
