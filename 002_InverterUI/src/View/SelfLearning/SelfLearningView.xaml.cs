@@ -93,6 +93,10 @@ namespace Inverter.UI.View.SelfLearning
                 return;
             }
 
+            // Marked handled before the await so Enter does not reach default buttons or other
+            // handlers.
+            e.Handled = true;
+
             if (await ValidateAndCommitEditorAsync(sender as TextBox))
             {
                 (sender as TextBox)?.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
@@ -103,9 +107,6 @@ namespace Inverter.UI.View.SelfLearning
             {
                 field.EndEditSnapshot();
             }
-
-            // Marked handled so Enter does not reach default buttons or other handlers.
-            e.Handled = true;
         }
 
         private void OnEditorPreviewTextInput(object sender, TextCompositionEventArgs e)
