@@ -201,9 +201,15 @@ public partial class ControlPanelViewModel : DockDocumentViewModel
         };
         foreach (var definition in definitions)
         {
-            // The TryGetActualValue result is not checked, so a register that was not read shows
-            // the default value of 0.
-            session.Runtime.TryGetActualValue(definition.Key, out var value);
+            // A register that was not read is reported as a failure instead of showing a value.
+            if (!session.Runtime.TryGetActualValue(definition.Key, out var value))
+            {
+                var failureText = F("Ui.ControlPanel.ReadWrite.ReadRegisterFailed|读取失败：{0}", FormatReadWriteAddress(definition.Address));
+                resultLines.Add(failureText);
+                AppendReadWriteResult(failureText, ReadWriteResultKind.Error);
+                continue;
+            }
+
             resultLines.Add($"{FormatReadWriteAddress(definition.Address)} = {FormatReadWriteValue(value)}");
             AppendReadWriteResult(
                 F("Ui.ControlPanel.ReadWrite.ReadSuccess|读取成功：{0} = {1}", FormatReadWriteAddress(definition.Address), FormatReadWriteValue(value)),
