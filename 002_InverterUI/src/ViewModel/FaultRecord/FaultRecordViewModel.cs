@@ -73,7 +73,7 @@ public sealed partial class FaultRecordViewModel : DockDocumentViewModel
         FaultHistoryRecorderService faultHistoryRecorder,
         DocumentNavigationRequest request)
         : base(
-            "ParamConfig",
+            PageKey,
             ComposeTitle(request.DeviceName),
             request.ResolveRegion(DockDocumentRegion.Center),
             true)
