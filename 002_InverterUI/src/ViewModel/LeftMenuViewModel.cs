@@ -1923,6 +1923,11 @@ namespace Inverter.UI.ViewModel
                     return false;
                 }
             }
+            catch (Exception)
+            {
+                UpdateDeviceConnectionVisual(deviceNode, session);
+                return false;
+            }
             finally
             {
                 // This runs on every exit path, including a false probe and an exception, so the
