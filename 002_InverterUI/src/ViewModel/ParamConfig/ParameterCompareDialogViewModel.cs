@@ -292,7 +292,17 @@ namespace Inverter.UI.ViewModel.ParamConfig
 
             // UTF-8 with a byte order mark lets spreadsheet applications detect the encoding of
             // the Chinese headers.
-            File.WriteAllText(dialog.FileName, BuildCsvContent(rows), new UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(dialog.FileName, BuildCsvContent(rows), new UTF8Encoding(true));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                StatusMessage = $"导出失败：{ex.Message}";
+                AppMessageBox.ShowInfo(StatusMessage, "比较");
+                return;
+            }
+
             StatusMessage = $"已导出 {rows.Count} 条比较结果";
         }
 
@@ -389,11 +399,11 @@ namespace Inverter.UI.ViewModel.ParamConfig
                 .Where(definition => ParameterGroupPolicy.IsFunctionGroup(definition.Group))
                 .Select(definition =>
                 {
-                    // The return value is ignored. When the runtime has no value, the formatted
-                    // value is whatever is left in value, which is the default 0 for a long unless
-                    // the runtime sets something else.
-                    session.Runtime.TryGetActualValue(definition.Key, out var value);
-                    var valueText = FormatParameterValue(definition, value);
+                    // When the runtime has no value yet, the value text is left empty rather than
+                    // formatted from a default.
+                    var valueText = session.Runtime.TryGetActualValue(definition.Key, out var value)
+                        ? FormatParameterValue(definition, value)
+                        : string.Empty;
                     return BuildValue(definition, valueText, valueText);
                 })
                 .ToDictionary(value => value.Key, StringComparer.OrdinalIgnoreCase);
