@@ -207,13 +207,11 @@ internal sealed partial class MultiRecipeDownloadTargetItemViewModel : BaseViewM
             return false;
         }
 
-        // Model match is case-insensitive equality or containment either way, so "ABC100" matches
-        // "ABC1004" in both directions.
+        // Model match is case-insensitive equality of any candidate pair, so "ABC100" does not
+        // match "ABC1004".
         if (!currentModelCandidates.Any(currentModel =>
                 recipeModelCandidates.Any(recipeModel =>
-                    string.Equals(currentModel, recipeModel, StringComparison.OrdinalIgnoreCase)
-                    || currentModel.Contains(recipeModel, StringComparison.OrdinalIgnoreCase)
-                    || recipeModel.Contains(currentModel, StringComparison.OrdinalIgnoreCase))))
+                    string.Equals(currentModel, recipeModel, StringComparison.OrdinalIgnoreCase))))
         {
             return false;
         }
@@ -227,10 +225,8 @@ internal sealed partial class MultiRecipeDownloadTargetItemViewModel : BaseViewM
             return true;
         }
 
-        // Firmware uses the same loose rule, so "V1.2" also matches "V1.23".
-        return string.Equals(currentFirmware, recipeFirmware, StringComparison.OrdinalIgnoreCase)
-               || currentFirmware.Contains(recipeFirmware, StringComparison.OrdinalIgnoreCase)
-               || recipeFirmware.Contains(currentFirmware, StringComparison.OrdinalIgnoreCase);
+        // Firmware must be equal ignoring case, so "V1.2" does not match "V1.23".
+        return string.Equals(currentFirmware, recipeFirmware, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
