@@ -324,8 +324,13 @@ public sealed partial class MultiRecipeExportViewModel : DockDocumentViewModel
         IDeviceSession session,
         MultiRecipeExportMode exportMode)
     {
+        var checkedGroups = FunctionGroups
+            .Where(item => item.IsChecked)
+            .Select(item => item.Group)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var functionGroupDefinitions = session.Catalog.Definitions
-            .Where(definition => ParameterGroupPolicy.IsFunctionGroup(definition.Group))
+            .Where(definition => ParameterGroupPolicy.IsFunctionGroup(definition.Group) &&
+                                 checkedGroups.Contains(definition.Group))
             .OrderBy(definition => definition.Address)
             .ThenBy(definition => definition.Key, StringComparer.OrdinalIgnoreCase);
 
