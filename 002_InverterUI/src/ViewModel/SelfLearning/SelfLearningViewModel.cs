@@ -677,10 +677,11 @@ public sealed partial class SelfLearningViewModel : DockDocumentViewModel
                 }
 
                 var elapsed = DateTime.UtcNow - startedAt;
-                // If the learning bit never appears within 15 s of the run command, the run is
-                // failed without issuing a stop here.
+                // If the learning bit never appears within 15 s of the run command, a deceleration
+                // stop is issued and the run is failed.
                 if (!hasEnteredLearning && elapsed >= EnterLearningTimeout)
                 {
+                    await _runControlCoordinator.DecelerationStopAsync(session);
                     StatusMessage = $"{session.DisplayName} 未进入自学习运行。";
                     return new LearningOperationResult(false, "正转运行已下发，但驱动器未进入自学习状态。");
                 }
