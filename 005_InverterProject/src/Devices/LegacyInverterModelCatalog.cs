@@ -106,9 +106,10 @@ public sealed class LegacyInverterModelCatalog : IInverterModelCatalog
 
         var normalizedName = NormalizeModelName(modelName);
 
-        // This is a substring match, not equality, so a short name such as "40P7" returns the
-        // first model containing it in library order.
-        var match = _definitions.FirstOrDefault(item => item.ModelName.Contains(normalizedName, StringComparison.OrdinalIgnoreCase));
+        // An exact name wins; otherwise this falls back to a substring match, so a short name such
+        // as "40P7" returns the first model containing it in library order.
+        var match = _definitions.FirstOrDefault(item => string.Equals(item.ModelName, normalizedName, StringComparison.OrdinalIgnoreCase))
+                    ?? _definitions.FirstOrDefault(item => item.ModelName.Contains(normalizedName, StringComparison.OrdinalIgnoreCase));
 
         if (match is null)
         {
