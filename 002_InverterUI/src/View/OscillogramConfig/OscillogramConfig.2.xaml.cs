@@ -116,10 +116,11 @@ namespace Inverter.UI.View.OscillogramConfig
             var channels = new List<SelectedOscilloscopeChannel>();
             foreach (OscilloscopeChannelRowViewModel row in viewModel.Channels)
             {
-                // A row matches its device by session id or by display name, so rows loaded by
-                // name still find a live session. Rows with no matching device are skipped.
+                // A row matches its device by session id or, failing that, by display name, so rows
+                // loaded by name still find a live session. Rows with no matching device are skipped.
                 OscilloscopeDeviceSelection? device = devices.FirstOrDefault(item =>
-                    string.Equals(item.SessionId, row.SessionId, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(item.SessionId, row.SessionId, StringComparison.OrdinalIgnoreCase))
+                    ?? devices.FirstOrDefault(item =>
                     string.Equals(item.DeviceName, row.DeviceName, StringComparison.OrdinalIgnoreCase));
                 if (device is null)
                 {
