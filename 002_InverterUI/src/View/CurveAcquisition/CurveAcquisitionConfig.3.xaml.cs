@@ -343,9 +343,8 @@ public partial class CurveAcquisitionConfig : BaseUserControl
 
     private string FormatTimeTick(double value)
     {
-        // Tick labels are shifted by a fixed base of 50 min 41.431 s before formatting as
-        // minutes:seconds:milliseconds.
-        var timeSpan = TimeSpan.FromMinutes(50) + TimeSpan.FromSeconds(41.431) + TimeSpan.FromSeconds(value);
+        // Tick labels are formatted as minutes:seconds:milliseconds.
+        var timeSpan = TimeSpan.FromSeconds(value);
         return $"{(int)timeSpan.TotalMinutes:00}:{timeSpan.Seconds:00}:{timeSpan.Milliseconds:000}";
     }
 
