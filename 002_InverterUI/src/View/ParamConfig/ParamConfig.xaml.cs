@@ -631,10 +631,10 @@ namespace Inverter.UI.View.ParamConfig
                 CommitTextBoxEditorValue(textBox, rowViewModel);
             }
 
-            // Called even when the sender is not a text box; the null row then makes the write a
-            // no-op, while Enter is still consumed.
-            await TryApplyPendingWritesAsync(rowViewModel, triggeredByEnterKey: true);
+            // Enter is consumed before the await, so it does not reach the grid. The write is
+            // called even when the sender is not a text box; the null row then makes it a no-op.
             e.Handled = true;
+            await TryApplyPendingWritesAsync(rowViewModel, triggeredByEnterKey: true);
         }
 
         private void CurrentValueComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -721,8 +721,8 @@ namespace Inverter.UI.View.ParamConfig
             comboBox.IsDropDownOpen = false;
             ParameterRowViewModel? rowViewModel = comboBox.DataContext as ParameterRowViewModel;
             CommitComboBoxEditorValue(comboBox);
-            await TryApplyPendingWritesAsync(rowViewModel, triggeredByEnterKey: true);
             e.Handled = true;
+            await TryApplyPendingWritesAsync(rowViewModel, triggeredByEnterKey: true);
         }
 
         private static void CommitTextBoxEditorValue(TextBox textBox, ParameterRowViewModel rowViewModel)
