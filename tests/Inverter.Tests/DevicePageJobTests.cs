@@ -198,9 +198,15 @@ public sealed class DevicePageJobTests
             new OfflineParameterSnapshot("b", [new ParameterValue("P0-10", 4000), new ParameterValue("P0-07", 120)]));
         var export = new MultiRecipeExportViewModel(host, new DocumentNavigationRequest(MultiRecipeExportViewModel.PageKey));
         // The rows the export command saves for the two checked devices.
-        var rows = (IReadOnlyList<MultiRecipeExportWorkbookRow>)typeof(MultiRecipeExportViewModel)
+        IReadOnlyList<MultiRecipeExportWorkbookRow> BuildExportRows() => (IReadOnlyList<MultiRecipeExportWorkbookRow>)typeof(MultiRecipeExportViewModel)
             .GetMethod("BuildExportRows", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(export, [export.Devices.ToArray(), export.ExportMode])!;
+        // An unchecked function group is left out of the export.
+        var groupP0 = export.FunctionGroups.Single(group => group.Group == "P0");
+        groupP0.IsChecked = false;
+        Assert.Empty(BuildExportRows());
+        groupP0.IsChecked = true;
+        var rows = BuildExportRows();
         var workbook = Path.Combine(Directory.CreateDirectory(project.Folder).FullName, "recipe.xlsx");
         MultiRecipeExportWorkbookBuilder.Save(workbook, rows);
         var target = host.Sessions.CreateOfflineSession("Target", host.CatalogFactory.CreateDefaultCatalog());
@@ -212,6 +218,13 @@ public sealed class DevicePageJobTests
         download.SelectedRecipeDevice = download.RecipeDevices.Single(recipe => recipe.RecipeDevice.DeviceName == "DriveB");
         var targetItem = download.TargetDevices.Single(item => item.SessionId == target.SessionId);
         Assert.True(targetItem.CanSelect);
+        // A recipe of a model whose name only contains the target's, or of other firmware, is not offered.
+        var recipe = download.SelectedRecipeDevice.RecipeDevice;
+        targetItem.ApplyRecipe(recipe with { ModelName = recipe.ModelName + "0" });
+        Assert.False(targetItem.CanSelect);
+        targetItem.ApplyRecipe(recipe with { FirmwareVersion = recipe.FirmwareVersion + "0" });
+        Assert.False(targetItem.CanSelect);
+        targetItem.ApplyRecipe(recipe);
         // The download of one target, as the start command runs it before the WPF result dialog.
         var outcome = await (Task<MultiRecipeDownloadOutcome>)typeof(MultiRecipeDownloadViewModel)
             .GetMethod("DownloadToTargetAsync", BindingFlags.Instance | BindingFlags.NonPublic)!

@@ -34,7 +34,11 @@ public sealed class RunControlTests
             host.CatalogFactory.CreateDefaultCatalog());
         await session.ConnectAsync();
         Assert.True(session.IsOnline, session.LastConnectionMessage);
-        using var runControl = new RunControlCoordinatorService();
+        // A monitor that does not go idle fails that one command, and the queue goes on with the next.
+        var idleWaits = 0;
+        using var runControl = new RunControlCoordinatorService(
+            waitLowPriorityMonitoringIdleAsync: _ => ++idleWaits == 1 ? Task.FromException(new TimeoutException("busy")) : Task.CompletedTask);
+        Assert.False((await runControl.ForwardRunAsync(session).WaitAsync(TimeSpan.FromSeconds(10))).Success);
 
         var run = await runControl.ReverseRunAsync(session);
         Assert.True(run.Success, run.Message);
