@@ -12,17 +12,10 @@ namespace Inverter.UI.ViewModel
         public UserControl Screen { get; }
         /// <summary>
         /// The toolkit generates an IsShow property from this field, which raises change
-        /// notifications and calls OnIsShowChanged.
+        /// notifications.
         /// </summary>
         [ObservableProperty]
         private Visibility _isShow;
-        partial void OnIsShowChanged(Visibility value)
-        {
-            if (value == Visibility.Collapsed)
-            {
-                var scr = Screen;
-            }
-        }
         public bool IsLine { get; }
         public int MenuLevel { get; }
         public SubItem(string name, UserControl screen, bool isLine = false, int level = 0)
