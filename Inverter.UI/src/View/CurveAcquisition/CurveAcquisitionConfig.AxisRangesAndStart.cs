@@ -316,7 +316,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
         // Maps a time back to a slot in a fixed 8192-sample buffer whose last slot (8191) holds
         // the newest sample at _elapsedSeconds. Example: interval 0.001 s, elapsed 10 s, cursor at
         // 9.5 s gives offset 500 and index 7691; times older than the buffer clamp to 0.
-        return Math.Clamp(8191 - offset, 0, 8191);
+        return Math.Clamp(WaveHistoryCapacity - 1 - offset, 0, WaveHistoryCapacity - 1);
     }
 
     private void EnsureXCursorsVisible()

@@ -219,8 +219,8 @@ namespace Inverter.UI.View.OscillogramConfig
         {
             // Both cursors move by the same delta but are clamped separately, so at an edge (0 or
             // 8191) the window narrows.
-            _leftCursorIndex = Math.Clamp(_leftCursorIndex + delta, 0, 8191);
-            _rightCursorIndex = Math.Clamp(_rightCursorIndex + delta, 0, 8191);
+            _leftCursorIndex = Math.Clamp(_leftCursorIndex + delta, 0, WaveHistoryCapacity - 1);
+            _rightCursorIndex = Math.Clamp(_rightCursorIndex + delta, 0, WaveHistoryCapacity - 1);
             // Seconds are stored before the visibility and display refresh so those steps read the
             // moved positions.
             StoreXCursorSeconds();

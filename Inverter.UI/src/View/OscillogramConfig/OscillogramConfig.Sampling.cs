@@ -535,7 +535,7 @@ namespace Inverter.UI.View.OscillogramConfig
 
             // The review window is anchored to the fixed last index 8191 and extends backwards,
             // but never starts before the first valid sample.
-            _viewEndIndex = 8191;
+            _viewEndIndex = WaveHistoryCapacity - 1;
             _viewStartIndex = Math.Max(GetFirstValidSampleIndex(), _viewEndIndex - visibleCount + 1);
             _isXAxisAutoFollow = false;
             if (displayCount > 1)

@@ -24,7 +24,7 @@ public partial class OscillogramConfig
         var visibleSampleOffset = (int)Math.Round((seconds - time0) / intervalSeconds);
         // Outside preview the result may leave the visible window and is clamped only to the
         // buffer range 0..8191.
-        return Math.Clamp(_viewStartIndex + visibleSampleOffset, 0, 8191);
+        return Math.Clamp(_viewStartIndex + visibleSampleOffset, 0, WaveHistoryCapacity - 1);
     }
 
     private void EnsureXCursorsVisible()
