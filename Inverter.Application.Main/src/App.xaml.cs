@@ -22,7 +22,7 @@ namespace Inverter.Application.Main
             base.OnStartup(e);
             // Reading the instance makes sure the interface language service exists before any
             // window is created.
-            var uiLanguageService = UiLanguageService.Instance;
+            _ = UiLanguageService.Instance;
 
             WindowScreenAdaptation.Enable();
             DataGridTextOverflowToolTipBehavior.Enable();

@@ -187,8 +187,7 @@ public sealed class ServoCurveOscilloscopeSampleSource : IOscilloscopeSampleSour
                 _nextReadAddress = (ushort)(CacheStartAddress + (_nextReadAddress - limitAddress));
             }
 
-            var batch = ConvertWordsToBatch(words, _configuration.Channels, _configuration.SessionId);
-            return batch;
+            return ConvertWordsToBatch(words, _configuration.Channels, _configuration.SessionId);
         }
         finally
         {

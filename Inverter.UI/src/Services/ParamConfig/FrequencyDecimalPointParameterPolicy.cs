@@ -142,8 +142,8 @@ internal static class FrequencyDecimalPointParameterPolicy
         double? currentScale = ResolveDisplayScale(currentDecimalPointMode);
         return previousScale != null &&
                currentScale != null &&
-               (decimal)valueBeforeModeChange * (decimal)previousScale
-               == (decimal)valueAfterModeChange * (decimal)currentScale;
+               valueBeforeModeChange * (decimal)previousScale
+               == valueAfterModeChange * (decimal)currentScale;
     }
 
     public static IReadOnlyList<ParameterDefinition> GetReadBackDefinitions(IParameterCatalog catalog)

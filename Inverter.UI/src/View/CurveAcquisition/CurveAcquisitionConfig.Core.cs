@@ -207,7 +207,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
                 : definition?.DisplayName ?? rawKey,
             savedChannel.ChannelCode != 0
                 ? savedChannel.ChannelCode
-                : definition?.ChannelCode ?? (ushort)0,
+                : definition?.ChannelCode ?? 0,
             color,
             savedChannel.IsSelected,
             "0.0",
@@ -225,7 +225,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
             savedChannel.BitLength,
             null,
             string.IsNullOrWhiteSpace(savedChannel.ParameterKey) ? definition?.ParameterKey : savedChannel.ParameterKey,
-            savedChannel.ParameterAddress != 0 ? savedChannel.ParameterAddress : definition?.ParameterAddress ?? (ushort)0)
+            savedChannel.ParameterAddress != 0 ? savedChannel.ParameterAddress : definition?.ParameterAddress ?? 0)
         {
             IsInverted = savedChannel.IsInverted,
             VerticalOffset = savedChannel.VerticalOffset,

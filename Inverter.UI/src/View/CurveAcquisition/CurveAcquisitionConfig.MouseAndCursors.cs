@@ -144,7 +144,7 @@ public partial class CurveAcquisitionConfig : BaseUserControl
     private void WaveCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         var position = e.GetPosition(WaveCanvas);
-        if (!TryGetPlotCoordinate(position, out var localX, out var localY))
+        if (!TryGetPlotCoordinate(position, out _, out _))
         {
             return;
         }

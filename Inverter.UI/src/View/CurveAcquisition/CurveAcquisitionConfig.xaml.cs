@@ -238,7 +238,7 @@ namespace Inverter.UI.View.CurveAcquisition
             SubscribeViewModelCloseRequest();
             SubscribeChannelCollection();
 
-            ((UIElement)PlotFallback).Visibility = Visibility.Visible;
+            PlotFallback.Visibility = Visibility.Visible;
             RestoreProjectOscilloscopeChannels();
             SubscribeChannelRows();
             ResetWaveSamples(resetCursors: false);

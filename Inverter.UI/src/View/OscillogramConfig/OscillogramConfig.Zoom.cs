@@ -261,7 +261,7 @@ namespace Inverter.UI.View.OscillogramConfig
 
         private void ApplyPlotPan(Point currentPoint)
         {
-            if (!TryGetPlotCoordinate(currentPoint, out _, out double currentLocalY))
+            if (!TryGetPlotCoordinate(currentPoint, out _, out _))
             {
                 return;
             }

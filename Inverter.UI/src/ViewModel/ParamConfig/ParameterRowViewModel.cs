@@ -1174,7 +1174,7 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
 
         // The raw value is multiplied by the scale and shown with fixed decimal places. For
         // example, 1234 at scale 0.01 with 2 places gives "12.34".
-        return (((decimal)value) * _displayScale.Value).ToString($"F{_displayDecimalPlaces}", CultureInfo.InvariantCulture);
+        return (value * _displayScale.Value).ToString($"F{_displayDecimalPlaces}", CultureInfo.InvariantCulture);
     }
 
     private string FormatRangeText(long? rawValue, string rawText)

@@ -292,7 +292,7 @@ public partial class StatusParamViewModel : DockDocumentViewModel
         // SessionUpdated may be raised off the UI thread; the refresh is marshalled to the
         // dispatcher because it sets bound properties and row state. Without an application
         // dispatcher it runs inline.
-        dispatcher.BeginInvoke((Action)RefreshFromBoundSession);
+        dispatcher.BeginInvoke(RefreshFromBoundSession);
     }
 
     private void RefreshFromBoundSession()
