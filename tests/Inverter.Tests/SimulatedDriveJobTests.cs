@@ -65,6 +65,24 @@ public sealed class SimulatedDriveJobTests
     }
 
     [Fact(Timeout = 30_000)]
+    public async Task ModbusGroupRead_KeepsATwoWordValueWhole_WhereOneRequestWouldCutIt()
+    {
+        using var pty = new SimulatedDriveOnPty(DeviceProtocolKind.ModbusRtu, ShippedModel);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var (session, _) = CreateSession(DeviceProtocolKind.ModbusRtu, pty.HostPort);
+        await session.ConnectAsync(timeout.Token);
+        Assert.True(session.IsOnline, session.LastConnectionMessage);
+        // 125 registers from 0x0900 end at 0x097D, inside the two words from 0x097C.
+        ParameterDefinition first = new("P9-00", "P9-00", "P9", 0x0900), wide = new("P9-7C", "P9-7C", "P9", 0x097C, WordLength: 2);
+        await using var lease = await ((IExclusiveDeviceSessionAccess)session).AcquireCurrentConnectionAsync(timeout.Token);
+        await lease.Connection.WriteAsync([new(first, 7), new(wide, 0x12345)], timeout.Token);
+
+        var values = await ((IParameterGroupOptimizedConnection)lease.Connection).ReadParameterGroupAsync([first, wide], timeout.Token);
+
+        Assert.Equal([("P9-00", 7L), ("P9-7C", 0x12345L)], values.Select(value => (value.Key, value.Value)));
+    }
+
+    [Fact(Timeout = 30_000)]
     public async Task Session_RefusesADriveThatIsNotTheCatalogsModel()
     {
         using var pty = new SimulatedDriveOnPty(DeviceProtocolKind.LegacyInverter, ShippedModel with { ModelCode = 9 });
