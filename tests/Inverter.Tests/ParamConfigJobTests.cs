@@ -141,6 +141,19 @@ public sealed class ParamConfigJobTests
         Assert.DoesNotContain(search.SearchResults, result => result.Key == "P0-13");
     }
 
+    [Fact]
+    public async Task Rows_OfAHexParameter_ShowItsDefaultInHexLikeItsValue()
+    {
+        var host = InverterApplicationHost.CreateDefault();
+        var session = await CreateDriveAsync(host, "Drive");
+        session.Catalog.TryGetDefinition("P7-06", out var inputTerminals);
+
+        // The rows the page builds for a group.
+        var row = Assert.Single(ParameterRowRuntimeBinder.CreateRows(session, session.SessionId, new ParameterModifiedTimeCache(), [inputTerminals], (_, _, _) => { }));
+
+        Assert.Equal(("0x0", "0x0"), (row.CurrentValue, row.DefaultValueText));
+    }
+
     private static object Call(object target, string methodName, params object[] arguments) =>
         target.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, arguments)!;
 

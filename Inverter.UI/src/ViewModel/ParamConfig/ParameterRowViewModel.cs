@@ -99,6 +99,7 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
         _sourceMaximumNumericValue = definition.MaximumValue;
         _rangeMinimumNumericValue = definition.MinimumValue;
         _rangeMaximumNumericValue = definition.MaximumValue;
+        _isHex = definition.IsHex;
         DefaultValueText = FormatDisplayNumber(definition.DefaultValue);
         MinimumValueText = definition.MinimumValue.HasValue ? FormatDisplayNumber(definition.MinimumValue.Value) : string.Empty;
         MaximumValueText = definition.MaximumValue.HasValue ? FormatDisplayNumber(definition.MaximumValue.Value) : string.Empty;
@@ -112,7 +113,6 @@ public sealed partial class ParameterRowViewModel : BaseViewModel
         _actualNumericValue = actualValue;
         _minimumNumericValue = definition.MinimumValue;
         _maximumNumericValue = definition.MaximumValue;
-        _isHex = definition.IsHex;
         _stageValue = stageValue;
         _showModifiedTimeWhilePending = showModifiedTimeWhilePending;
         ActualValue = FormatDisplayNumber(actualValue);
