@@ -9,7 +9,7 @@ using Inverter.UI.ViewModel.ParamConfig;
 namespace Inverter.UI.ViewModel.RecipeExport;
 
 /// <summary>
-/// Classifies a recipe parameter before writing; only Writable is meant to be sent to the device.
+/// Classifies a recipe parameter before writing; only Writable and ForceWritable are meant to be sent to the device.
 /// </summary>
 internal enum PreparedRecipeParameterDisposition
 {
